@@ -178,7 +178,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             ArmPriceConditions(ctx);
 
             bool allMet;
-            if (Logic == GuardConditionLogic.And)
+            if (Logic == GuardConditionLogic.All)
             {
                 allMet = true;
                 foreach (var c in Conditions)
@@ -205,7 +205,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (!allMet)
             {
                 bool cleared;
-                if (Logic == GuardConditionLogic.And)
+                if (Logic == GuardConditionLogic.All)
                 {
                     cleared = false;
                     foreach (var c in Conditions)
@@ -295,7 +295,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             // There is no latch here. Every qualifying decision can fire the rule again.
             if (!eventMet) return false;
-            return Logic == GuardConditionLogic.And ? allMet : anyMet;
+            return Logic == GuardConditionLogic.All ? allMet : anyMet;
         }
 
         /// Current streak for this rule's MinLossUsdForStreak threshold; 0 when the context holds none.

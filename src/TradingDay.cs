@@ -180,11 +180,11 @@ namespace NinjaTrader.NinjaScript.AddOns
     }
 
     /// <summary>
-    /// Decides from the active lockdown disconnect holds whether the connection may come back.
+    /// Decides from the active rule disconnect holds whether the connection may come back.
     /// </summary>
     public static class DisconnectEnd
     {
-        /// <summary>True when there is no lockdown disconnect hold, or the latest one
+        /// <summary>True when there is no rule disconnect hold, or the latest one
         /// does not end on a trading-day close.</summary>
         public static bool Reconnects(System.Collections.Generic.IEnumerable<GuardHold> holds, DateTime nowUtc)
         {
@@ -192,9 +192,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (holds != null)
                 foreach (var h in holds)
                 {
-                    // Only lockdown holds in disconnect mode decide reconnection. All other holds
+                    // Only rule holds in disconnect mode decide reconnection. All other holds
                     // are ignored here.
-                    if (h == null || h.Source != HoldSourceType.Lockdown) continue;
+                    if (h == null || h.Source != HoldSource.Rule) continue;
                     if (h.Mode != PauseModeType.Disconnect) continue;
                     // The latest end wins. On equal ends the first hold seen is kept.
                     if (target == null || h.UntilUtc > target.UntilUtc) target = h;
