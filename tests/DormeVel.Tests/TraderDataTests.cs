@@ -21,6 +21,7 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Directory.CreateDirectory(_dir);
             StrategyProfile.SetDataDir(_dir);
             TradeBaseline.SetDataDir(_dir);
+            SessionHistoryStore.SetDataDir(_dir);
         }
 
         public void Dispose()
@@ -130,6 +131,141 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal(3, p.SizeMax);
             Assert.Equal(0, p.NoStopGraceSeconds);
             Assert.Equal(0, p.MaxDailyLossUsd);
+        }
+        static DateTime At(int h, int m) => new DateTime(2026, 1, 14, h, m, 0);
+
+        static void Entry(SessionData s, DateTime t, double psi, double d1 = 0, double d3 = 0) =>
+            s.RecordEntry(t, psi, d1, 0, d3, 0, 0, 0, 0, "Sim101");
+
+        static void Trade(SessionData s, DateTime t, double pnl, double psi, double d1 = 0) =>
+            s.RecordTrade(t, pnl > 0, pnl, 120, psi, d1, 0, 0, 0, 0, 0, 0, 2, "Long", "MES 03-26", "Sim101");
+
+        [Fact]
+        public void SessionIsArchivedInHistoryAndDetail()
+        {
+            var history = SessionHistoryStore.LoadFromFile(Log);
+            var s = new SessionData { Date = DateTime.MinValue, PrevFinalPsi = 80 };
+            Assert.False(s.HasRecordedTrades());
+            s.SetSessionDate(new DateTime(2026, 1, 14));
+            Entry(s, At(9, 30), 75, d1: 0.5);
+            Trade(s, At(9, 40), -200, 60, d1: 2);             // Caution from 9:40
+            Entry(s, At(9, 50), 45, d3: 1);                   // Warning from 9:50
+            Trade(s, At(10, 0), 50, 25);                      // Critical from 10:00
+            s.IncrementAlertsFired();
+            s.IncrementNakedPositionDetections();
+            SessionDetailStore.SaveDetail(s.Date, SessionDetailStore.BuildSnapshot(s), Log);   // mid-session
+            s.Flush(At(10, 30));
+            history.Append(s.ToHistoryEntry(), Log);
+            SessionDetailStore.Save(s, Log);
+
+            Assert.True(s.HasRecordedTrades());
+            Assert.Equal(25, s.LastFillPsi);
+            Assert.Equal(At(10, 30), s.SessionEndTime);
+            Assert.Equal(new[] { 2.5, 0, 1, 0, 0, 0, 0 }, s.DimCumScore);
+
+            var h = Assert.Single(SessionHistoryStore.LoadFromFile(Log).Sessions);
+            Assert.Equal(new DateTime(2026, 1, 14), h.Date);
+            Assert.Equal((75, 25, 25, 80), (h.StartPsi, h.FinalPsi, h.MinPsi, h.PrevFinalPsi));
+            Assert.Equal((2, 1, -150.0, 1, 1), (h.TotalTrades, h.WinTrades, h.TotalPnl, h.AlertsFired, h.NakedPositionDetections));
+            Assert.Equal((10.0, 10.0, 30.0), (h.TimeInCautionMin, h.TimeInWarningMin, h.TimeInCriticalMin));
+
+            var d = SessionDetailStore.LoadDetail(new DateTime(2026, 1, 14), Log);
+            Assert.Equal(30.0, d.Summary.TimeInCriticalMin);  // the later save replaced the mid-session one
+            Assert.Equal(2, d.Trades.Count);
+            Assert.Equal("MES 03-26", d.Trades[0].Instrument);
+            Assert.Equal(2, d.Trades[0].D1);
+            Assert.Equal(2, d.Entries.Count);
+            Assert.Equal(new[] { 75.0, 60, 45, 25 }, d.PsiHistory.ConvertAll(p => p.Psi));
+            Assert.Equal(2.5, d.DimCumScore[0]);
+            Assert.Empty(_log);
+
+            history.Sessions.Clear();
+            history.SaveToFile(Log);
+            Assert.Empty(SessionHistoryStore.LoadFromFile(Log).Sessions);
+        }
+
+        [Fact]
+        public void ZonesChangeAt70_50_30()
+        {
+            Assert.Equal(PsiZone.Stable, SessionData.ZoneOf(100));
+            Assert.Equal(PsiZone.Stable, SessionData.ZoneOf(70));
+            Assert.Equal(PsiZone.Caution, SessionData.ZoneOf(69.99));
+            Assert.Equal(PsiZone.Caution, SessionData.ZoneOf(50));
+            Assert.Equal(PsiZone.Warning, SessionData.ZoneOf(49.99));
+            Assert.Equal(PsiZone.Warning, SessionData.ZoneOf(30));
+            Assert.Equal(PsiZone.Critical, SessionData.ZoneOf(29.99));
+            Assert.Equal(PsiZone.Critical, SessionData.ZoneOf(0));
+            Assert.Equal(PsiZone.Stable, SessionData.ZoneOf(double.NaN));
+        }
+
+        [Fact]
+        public void ZoneTimeCountsOnceAndIgnoresOutOfOrderReadings()
+        {
+            var s = new SessionData { PrevFinalPsi = 90 };
+            Assert.Equal((90.0, 90.0, 90.0), (s.StartPsi, s.MinPsi, s.LastFillPsi));   // no reading yet
+            s.Flush(At(9, 0));                                 // nothing open: nothing counted
+            Entry(s, At(10, 0), 40);
+            Entry(s, At(9, 50), 60);                           // older fill: counts from 10:00 on
+            s.Flush(At(10, 20));
+            s.Flush(At(10, 20));                               // a second flush adds nothing
+            Assert.Equal(TimeSpan.Zero, s.TimeInWarning);
+            Assert.Equal(TimeSpan.FromMinutes(20), s.TimeInCaution);
+            Entry(s, At(10, 30), double.NaN);                  // a NaN reading is not kept
+            Assert.Equal(2, s.PsiHistory.Count);
+            Assert.Equal(40, s.MinPsi);
+        }
+
+        [Fact]
+        public void UndatedOrUnboundDetailIsNotWritten()
+        {
+            var s = new SessionData();
+            Trade(s, At(9, 40), 10, 95);
+            SessionDetailStore.Save(s, Log);                   // Date MinValue
+            Assert.Single(_log);
+            Assert.False(Directory.Exists(Path.Combine(_dir, SessionDetailStore.FolderName)));
+            Assert.Null(SessionDetailStore.LoadDetail(new DateTime(2026, 1, 14), Log));
+
+            SessionHistoryStore.SetDataDir(null);
+            s.SetSessionDate(new DateTime(2026, 1, 14));
+            SessionDetailStore.Save(s, Log);
+            new SessionHistoryStore().Append(s.ToHistoryEntry(), Log);
+            Assert.Equal(3, _log.Count);
+        }
+
+        [Fact]
+        public void JournalEntriesAreAppendedWithTheStoredKind()
+        {
+            Assert.Equal(new[] { "note", "pre_trade", "post_trade", "mistake" },
+                Array.ConvertAll((JournalKind[])Enum.GetValues(typeof(JournalKind)), k => k.ToStored()));
+            JournalStore.Append(new JournalEntry { Kind = JournalKind.Mistake.ToStored(), Emotion = JournalEmotion.Angry,
+                Psi = 41.5, DominantDim = "D1 Revenge", Note = "chased\nagain", SessionDate = new DateTime(2026, 1, 14) }, Log);
+            JournalStore.Append(new JournalEntry { Kind = "note", Note = "" }, Log);
+            var all = JournalStore.Load(Log);
+            Assert.Equal(2, all.Count);
+            Assert.Equal(("mistake", JournalEmotion.Angry, 41.5, "D1 Revenge"), (all[0].Kind, all[0].Emotion, all[0].Psi, all[0].DominantDim));
+            Assert.Equal("chased\nagain", all[0].Note);
+
+            File.WriteAllText(JournalStore.JournalPath, "<broken");
+            JournalStore.Append(new JournalEntry { Kind = "note" }, Log);   // set aside, new journal begun
+            Assert.Single(JournalStore.Load(Log));
+            Assert.Single(_log);
+
+            SessionHistoryStore.SetDataDir(null);                // no folder: the write fails loudly
+            Assert.Throws<InvalidOperationException>(() => JournalStore.Append(new JournalEntry(), Log));
+        }
+
+        [Fact]
+        public void DisplaySettingsRoundTripAndClampTheScale()
+        {
+            string path = Path.Combine(_dir, "AddOns", "PsiMonitorDisplay.xml");
+            Assert.Equal(1.0, DisplaySettings.Load(path).UiScale);      // missing file
+            Assert.True(new DisplaySettings { UiScale = 1.25 }.Save(path));
+            Assert.Equal(1.25, DisplaySettings.Load(path).UiScale);
+            Assert.True(new DisplaySettings { UiScale = 9 }.Save(path));
+            Assert.Equal(DisplaySettings.MaxUiScale, DisplaySettings.Load(path).UiScale);
+            File.WriteAllText(path, "garbage");
+            Assert.Equal(1.0, DisplaySettings.Load(path).UiScale);
+            Assert.False(new DisplaySettings().Save(null));
         }
     }
 }
