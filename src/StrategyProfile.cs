@@ -41,7 +41,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         [XmlAttribute] public Sensitivity Sensitivity { get; set; } = Sensitivity.Medium;
         /// <summary>How fast PSI recovers; 1 is the engine's normal pace.</summary>
         [XmlAttribute] public double RecoverySpeedMultiplier { get; set; } = 1.0;
-        /// <summary>Share of breaches the trader accepts as false alarms (0..1).</summary>
+        /// <summary>False-alarm rate (0..1) the engine's breach thresholds aim for.</summary>
         [XmlAttribute] public double FalsePositiveRate { get; set; } = 0.05;
         /// <summary>Gap between trades assumed until the baseline has learned its own.</summary>
         [XmlAttribute] public double ColdStartInterTradeGapPriorSec { get; set; } = 300.0;

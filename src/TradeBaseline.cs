@@ -20,6 +20,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         public const int MaxGapSamples = 200;
 
         private static string _dataDir;
+        // Guards the sample list against a save running on another thread.
+        private readonly object _sync = new object();
 
         /// <summary>Binds the baseline file to the add-on's data folder.</summary>
         public static void SetDataDir(string dataDir)
@@ -74,10 +76,13 @@ namespace NinjaTrader.NinjaScript.AddOns
         public void UpdateInterTradeGap(double seconds)
         {
             if (double.IsNaN(seconds) || double.IsInfinity(seconds) || seconds < 0) return;
-            InterTradeGapSec.Update(seconds);
-            InterTradeGapSamples.Add(seconds);
-            if (InterTradeGapSamples.Count > MaxGapSamples)
-                InterTradeGapSamples.RemoveRange(0, InterTradeGapSamples.Count - MaxGapSamples);
+            lock (_sync)
+            {
+                InterTradeGapSec.Update(seconds);
+                InterTradeGapSamples.Add(seconds);
+                if (InterTradeGapSamples.Count > MaxGapSamples)
+                    InterTradeGapSamples.RemoveRange(0, InterTradeGapSamples.Count - MaxGapSamples);
+            }
         }
 
         /// <summary>
@@ -113,7 +118,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// <summary>Writes the baseline to BaselinePath; a failure is reported through log.</summary>
         public void SaveToFile(Action<string> log)
         {
-            XmlDataFile.TrySave(BaselinePath, this, log);
+            lock (_sync) XmlDataFile.TrySave(BaselinePath, this, log);
         }
     }
 }

@@ -80,6 +80,10 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal(1, r.TotalPositionPolls);
             r.StartNewSession(140, Log);
             Assert.Equal(100.0, r.LastSessionFinalPsi);
+            for (int i = 1; i <= 250; i++) r.UpdateInterTradeGap(i);
+            Assert.Equal(TradeBaseline.MaxGapSamples, r.InterTradeGapSamples.Count);   // oldest dropped
+            Assert.Equal(51, r.InterTradeGapSamples[0]);
+            Assert.Equal(251, r.InterTradeGapSec.N);
             Assert.Empty(_log);
         }
 
