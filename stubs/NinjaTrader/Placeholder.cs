@@ -1,2 +1,0 @@
-// Stands in for NinjaTrader 8's platform API.
-namespace NinjaTrader.Cbi { public enum OrderAction { Buy, BuyToCover, Sell, SellShort } }
