@@ -143,9 +143,10 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         /// <summary>
-        /// The mode of one account: Playback for the Market Replay account or connection
-        /// (Playback101, "Playback Connection"), Simulation for the simulator's accounts (the
-        /// Simulator provider, or a Sim101-style name), otherwise Live. Unknown for no account.
+        /// The mode of one account: Playback for Market Replay (the Playback provider, the
+        /// Playback101 account or the "Playback Connection"), Simulation for the simulator's
+        /// accounts (the Simulator provider, or a Sim101-style name), otherwise Live (a broker's
+        /// account). Unknown for no account.
         /// </summary>
         public static TradingMode InferMode(Account account)
         {
@@ -153,11 +154,11 @@ namespace NinjaTrader.NinjaScript.AddOns
             string name = null, connection = null;
             try { name = account.Name; } catch { }
             try { connection = account.Connection?.Options?.Name; } catch { }
-            if (StartsWith(name, "Playback") || Contains(connection, "Playback"))
+            Provider? provider = null;
+            try { provider = account.Provider; } catch { }
+            if (provider == Provider.Playback || StartsWith(name, "Playback") || Contains(connection, "Playback"))
                 return TradingMode.Playback;
-            bool simulator = false;
-            try { simulator = account.Provider == Provider.Simulator; } catch { }
-            if (simulator || StartsWith(name, "Sim"))
+            if (provider == Provider.Simulator || StartsWith(name, "Sim"))
                 return TradingMode.Simulation;
             return TradingMode.Live;
         }

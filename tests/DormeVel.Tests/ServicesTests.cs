@@ -10,6 +10,79 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
 {
     public class ServicesTests
     {
+        // ── TradingClock ────────────────────────────────────────────────────
+
+        [Fact]
+        public void ClockRaisesEachModeChangeOnce()
+        {
+            var clock = new TradingClock();
+            var seen = new List<string>();
+            clock.ModeChanged += (prev, cur) => seen.Add(prev + ">" + cur);
+            clock.UpdateMode(TradingMode.Live);          // the first known mode is no change
+            clock.UpdateMode(TradingMode.Simulation);
+            clock.UpdateMode(TradingMode.Simulation);
+            clock.UpdateMode(TradingMode.Unknown);       // no information: the mode stays
+            Assert.Equal(TradingMode.Simulation, clock.Mode);
+            clock.ResetMode();
+            clock.UpdateMode(TradingMode.Playback);
+            Assert.Equal(new[] { "Live>Simulation" }, seen);
+
+            // Racing threads switching to the same mode raise it once.
+            seen.Clear();
+            var threads = Enumerable.Range(0, 8).Select(_ => new Thread(() => clock.UpdateMode(TradingMode.Live))).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.Equal(new[] { "Playback>Live" }, seen);
+
+            Assert.False(clock.IsOnMainThread);
+            clock.CaptureMainThread();
+            Assert.True(clock.IsOnMainThread);
+            bool other = true;
+            var th = new Thread(() => other = clock.IsOnMainThread);
+            th.Start(); th.Join();
+            Assert.False(other);
+        }
+
+        [Fact]
+        public void ClockFollowsFillsAndDetectsAPlaybackRewind()
+        {
+            var clock = new TradingClock();
+            var t = new DateTime(2026, 1, 14, 10, 0, 0);
+            Assert.False(clock.IsPlaybackRewind(t.AddDays(-1), 2.0));   // no anchor yet
+            clock.RecordFillAnchor(t);
+            Assert.Equal(t, clock.LastFillPlatformTime);
+            DateTime aligned = clock.FillAlignedTime;
+            Assert.True(aligned >= t && aligned < t.AddSeconds(5));
+            Assert.False(clock.IsPlaybackRewind(t.AddMinutes(-2), 2.0)); // within tolerance
+            Assert.True(clock.IsPlaybackRewind(t.AddMinutes(-2.1), 2.0));
+            clock.RecordFillAnchor(t.AddMinutes(-30));                  // a re-delivered old fill
+            Assert.Equal(t, clock.LastFillPlatformTime);
+            clock.ClearFillAnchor();                                     // the rewind resets the anchor
+            Assert.Equal(DateTime.MinValue, clock.LastFillPlatformTime);
+            Assert.False(clock.IsPlaybackRewind(t.AddMinutes(-30), 2.0));
+            clock.RecordFillAnchor(t.AddMinutes(-30));
+            Assert.Equal(t.AddMinutes(-30), clock.LastFillPlatformTime);
+        }
+
+        [Fact]
+        public void ModeIsInferredFromTheAccount()
+        {
+            var accounts = new[]
+            {
+                new Account("Playback101") { Provider = Provider.Playback },
+                new Account("SimSvc1") { Provider = Provider.Rithmic },
+                new Account("SvcLive") { Provider = Provider.Simulator },
+                new Account("SvcBroker") { Provider = Provider.Rithmic },
+            };
+            try
+            {
+                Assert.Equal(new[] { TradingMode.Playback, TradingMode.Simulation, TradingMode.Simulation, TradingMode.Live },
+                    accounts.Select(TradingClock.InferMode).ToArray());
+                Assert.Equal(TradingMode.Unknown, TradingClock.InferMode(null));
+            }
+            finally { foreach (Account a in accounts) Account.All.RemoveAll(x => ReferenceEquals(x, a)); }
+        }
+
         // ── WallClockGate ───────────────────────────────────────────────────
 
         [Fact]
