@@ -346,5 +346,26 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal(new[] { FlattenStatus.Pending, FlattenStatus.Pending, FlattenStatus.Pending, FlattenStatus.ConfirmedFlat },
                 new[] { w.Tick(), w.Tick(), w.Tick(), w.Tick() });
         }
+
+        [Fact]
+        public void FlattenSelfTestIsOffByDefaultAndWritesItsResults()
+        {
+            Assert.False(MeridianDevTools.FlattenRunOnStartup);
+            Assert.False(MeridianDevTools.PsiV1RunOnStartup);
+            string dir = Path.Combine(Path.GetTempPath(), "dv-dev-" + Guid.NewGuid().ToString("N"));
+            MeridianDevTools.ResultsFolder = dir;
+            try
+            {
+                MeridianDevTools.RunFlattenTests();
+                string[] lines = File.ReadAllLines(Path.Combine(dir, "FlattenVerifierTestResults.txt"));
+                Assert.Equal("ALL 6 PASSED", lines.Last());
+                Assert.Equal(6, lines.Count(l => l.StartsWith("PASS  ")));
+            }
+            finally
+            {
+                MeridianDevTools.ResultsFolder = null;
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
     }
 }
