@@ -4,9 +4,10 @@
 // (HTTP 403, {"status":"invalid",...}) and answers GET /sync/version with the version given in
 // its own setting. It never grants anything.
 //
-// Start by hand (after `dotnet build stubs/LicenseServer`):
-//   mono stubs/LicenseServer/bin/Debug/net48/LicenseServer.StandIn.exe --port 8765 --version 1.8.0
-// (on Windows run the .exe directly). The version may also come from the environment variable
+// Start by hand:
+//   dotnet run --project stubs/LicenseServer -- --port 8765 --version 1.8.0
+// or, once built, `mono stubs/LicenseServer/bin/Debug/net48/LicenseServer.StandIn.exe --port 8765
+// --version 1.8.0` (on Windows run the .exe directly). The version may also come from the environment variable
 // DORMEVEL_STANDIN_VERSION. Then point the add-on at it: set DORMEVEL_LICENSE_SERVER to
 // http://127.0.0.1:8765 or write that URL into license_server.txt in the add-on's data folder.
 using System;
