@@ -26,202 +26,35 @@ namespace NinjaTrader.NinjaScript.AddOns
     {
         // ==================== GUARD DIALOG HELPERS ====================
 
-        // Build a reusable Guard popup card: rounded dark-glass border + custom title strip.
-        // Returns the outer Window; caller adds content to the returned body StackPanel.
-        private Window BuildGuardCard(string title, double width, bool isEmergency, out StackPanel body)
-        {
-            var win = new Window
-            {
-                WindowStyle         = WindowStyle.None,
-                AllowsTransparency  = true,
-                Background          = System.Windows.Media.Brushes.Transparent,
-                Width               = width,
-                SizeToContent       = SizeToContent.Height,
-                WindowStartupLocation = WindowStartupLocation.Manual,
-                ResizeMode          = ResizeMode.NoResize,
-                Topmost             = true,
-                ShowInTaskbar       = false
-            };
+        // The card shell and its buttons are DormeVel.6.cs's BuildGuardCard and BuildGuardButton.
 
-            // Position: remember last session drag position
-            double winLeft = _guardWinLeft ?? (SystemParameters.WorkArea.Left + (SystemParameters.WorkArea.Width  - width) / 2);
-            // Falls back to 70 px below the top of the work area, centred horizontally, until the
-            // trader has dragged any Guard card; after that every new card opens where the last
-            // one was left.
-            double winTop  = _guardWinTop  ?? (SystemParameters.WorkArea.Top  + 70);
-            win.Left = winLeft;
-            win.Top  = winTop;
-            // Writes the shared position on every move, so a drag of any card becomes the start
-            // position of the next card in this session, whatever its kind or width.
-            win.LocationChanged += (_, __) => { _guardWinLeft = win.Left; _guardWinTop = win.Top; };
-
-            // Accent colour: gold for standard, red for emergency
-            var accent = isEmergency
-                ? System.Windows.Media.Color.FromRgb(0xC8, 0x3C, 0x32)
-                : System.Windows.Media.Color.FromRgb(0xBA, 0x8C, 0x36);
-
-            var chrome = new Border
-            {
-                CornerRadius    = new CornerRadius(10),
-                Background      = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x18, 0x18, 0x1A)),
-                BorderBrush     = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x78,
-                                    accent.R, accent.G, accent.B)),
-                BorderThickness = new Thickness(1),
-                ClipToBounds    = true
-            };
-
-            var grid = new Grid();
-            // Fixed 44 px title row; the body row sizes to its content so the window height
-            // follows it.
-            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(44) });
-            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-            // Title bar
-            var titleBar = new Border { Background = new SolidColorBrush(
-                System.Windows.Media.Color.FromArgb(0xC8, accent.R, accent.G, accent.B)) };
-            var titleGrid = new Grid();
-            titleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            titleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            titleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            titleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
-            var icon = new Label
-            {
-                Content           = isEmergency ? "🚫" : "⚠",
-                FontSize          = 14,
-                Foreground        = System.Windows.Media.Brushes.White,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Padding           = new Thickness(14, 0,  4, 0)
-            };
-            var titleLbl = new Label
-            {
-                Content           = title,
-                FontSize          = 13,
-                FontWeight        = System.Windows.FontWeights.SemiBold,
-                FontFamily        = new FontFamily("Segoe UI"),
-                Foreground        = System.Windows.Media.Brushes.White,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Padding           = new Thickness(0, 0,  8, 0)
-            };
-            // Dashboard hub link — always available regardless of collapse state.
-            var hubLinkLbl = new Label
-            {
-                Content           = "☰ Dashboard",
-                FontSize          = 10,
-                FontWeight        = System.Windows.FontWeights.SemiBold,
-                Foreground        = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xE6, 0xFF, 0xFF, 0xFF)),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Padding           = new Thickness(4, 0, 6, 0),
-                Cursor            = System.Windows.Input.Cursors.Hand,
-                ToolTip           = "Open Meridian Dashboard",
-                VerticalContentAlignment = System.Windows.VerticalAlignment.Center
-            };
-            hubLinkLbl.MouseEnter += (_, __) => hubLinkLbl.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x78, 0xDC, 0xA0));
-            hubLinkLbl.MouseLeave += (_, __) => hubLinkLbl.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xE6, 0xFF, 0xFF, 0xFF));
-            // Marks the click handled so it doesn't reach the title bar's drag handler, which
-            // would start DragMove.
-            hubLinkLbl.MouseLeftButtonDown += (_, e) => { e.Handled = true; ShowOrActivateHub(HubPage.Session); };
-
-            var collapseBtn = new Label
-            {
-                Content           = "—",
-                FontSize          = 15,
-                FontWeight        = System.Windows.FontWeights.Bold,
-                Foreground        = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xC8, 0xFF, 0xFF, 0xFF)),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Padding           = new Thickness(8, 0, 12, 0),
-                Cursor            = System.Windows.Input.Cursors.Hand,
-                ToolTip           = "Collapse / expand"
-            };
-            Grid.SetColumn(icon,       0); titleGrid.Children.Add(icon);
-            Grid.SetColumn(titleLbl,   1); titleGrid.Children.Add(titleLbl);
-            Grid.SetColumn(hubLinkLbl, 2); titleGrid.Children.Add(hubLinkLbl);
-            Grid.SetColumn(collapseBtn,3); titleGrid.Children.Add(collapseBtn);
-            titleBar.Child = titleGrid;
-            Grid.SetRow(titleBar, 0); grid.Children.Add(titleBar);
-
-            // Content body
-            var bodyPanel = new StackPanel { Margin = new Thickness(22, 18, 22, 22) };
-            body = bodyPanel;
-            Grid.SetRow(bodyPanel, 1); grid.Children.Add(bodyPanel);
-
-            // Collapse toggle
-            bool collapsed = false;
-            // Collapsing hides only the body. The title bar, the Dashboard link and dragging stay
-            // available, and the window shrinks because SizeToContent is Height.
-            collapseBtn.MouseLeftButtonDown += (_, e) =>
-            {
-                e.Handled = true;
-                collapsed = !collapsed;
-                bodyPanel.Visibility    = collapsed ? Visibility.Collapsed : Visibility.Visible;
-                collapseBtn.Content = collapsed ? "+" : "—";
-            };
-
-            chrome.Child = grid;
-            win.Content  = chrome;
-
-            // Drag from title bar row
-            titleBar.MouseLeftButtonDown += (_, e) =>
-            {
-                // DragMove works only while the left button is down; this check skips the call
-                // when the button is already up.
-                if (e.ButtonState == System.Windows.Input.MouseButtonState.Pressed)
-                    win.DragMove();
-            };
-
-            return win;
-        }
-
-        // A styled action button for Guard cards.
-        private static Button BuildGuardButton(string text, bool isPrimary, bool isEnabled = true)
-        {
-            // The colours are set once at construction; a later change to IsEnabled does not
-            // restyle the button, so callers repaint it themselves when they unlock it.
-            var bg = isPrimary
-                ? (isEnabled
-                    ? System.Windows.Media.Color.FromRgb(0x1E, 0x6E, 0x37)   // green
-                    : System.Windows.Media.Color.FromRgb(0x32, 0x32, 0x37))  // dark-grey disabled
-                : System.Windows.Media.Color.FromRgb(0x2A, 0x2A, 0x2E);      // neutral secondary
-            return new Button
-            {
-                Content             = text,
-                IsEnabled           = isEnabled,
-                Padding             = new Thickness(18, 9, 18, 9),
-                Background          = new SolidColorBrush(bg),
-                Foreground          = new SolidColorBrush(isEnabled
-                                        ? System.Windows.Media.Colors.White
-                                        : System.Windows.Media.Color.FromRgb(0x6E, 0x6E, 0x73)),
-                BorderThickness     = new Thickness(0),
-                FontFamily          = new FontFamily("Segoe UI"),
-                FontSize            = 13,
-                FontWeight          = isPrimary ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal,
-                HorizontalAlignment = HorizontalAlignment.Right,
-                Cursor              = System.Windows.Input.Cursors.Hand
-            };
-        }
-
-        private void ShowGuardAcknowledge(GuardTrigger trigger)
+        // One card for the rules a step asks to acknowledge. Acknowledging ends their acknowledge
+        // block through the runtime; while the block holds, EnsureAcknowledgeDialog opens the card
+        // again. Rules that only ask for a countdown get the cooling-down card instead.
+        private void ShowGuardAcknowledge(List<GuardRule> rules)
         {
             // Only one acknowledge or cooling card at a time; a trigger arriving while one is open
             // is dropped, not queued.
-            if (_guardAcknowledgeOpen) return;
+            if (_guardAcknowledgeOpen || rules == null || rules.Count == 0) return;
+            if (rules.All(r => r.Action == GuardActionType.Countdown)) { ShowGuardCountdown(rules); return; }
             _guardAcknowledgeOpen = true;
-            // Optionally block new entry orders while the dialog is open.
-            bool blockTrades = trigger.Rule.BlockTradesWhileAcknowledging && _guardEngine != null;
-            if (blockTrades) _guardEngine.SetAcknowledgeBlock(true);
+            // The engine blocks new entry orders until these rules are acknowledged.
+            bool blockTrades = rules.Any(r => r.BlockTradesWhileAcknowledging) && _guardEngine != null;
 
-            bool requirePhrase   = !string.IsNullOrWhiteSpace(trigger.Rule.OverridePhrase);
+            // The first rule with a phrase sets it.
+            GuardRule phraseRule = rules.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.OverridePhrase));
+            bool requirePhrase   = phraseRule != null;
             // The phrase is trimmed before it is shown and compared, so spaces around the
             // configured phrase don't have to be typed.
-            string expectedPhrase = requirePhrase ? trigger.Rule.OverridePhrase.Trim() : "";
-            int    countdown      = trigger.Rule.CountdownSeconds;
+            string expectedPhrase = requirePhrase ? phraseRule.OverridePhrase.Trim() : "";
+            int    countdown      = rules.Max(r => r.CountdownSeconds);
 
             StackPanel body;
             var win = BuildGuardCard("Guard Rule Triggered", 460, false, out body);
 
             body.Children.Add(new System.Windows.Controls.TextBlock
             {
-                Text         = trigger.Message,
+                Text         = string.Join("\n\n", rules.Select(GuardMessageFor)),
                 Foreground   = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE6, 0xE6, 0xE6)),
                 FontFamily   = new FontFamily("Segoe UI"),
                 FontSize     = 13,
@@ -328,7 +161,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // closed window.
                     win.Closed += (_, __) => cdTimer.Stop();
                 }
-                confirmBtn.Click += (_, __) => win.Close();
+                confirmBtn.Click += (_, __) => { AcknowledgeGuardRules(rules); win.Close(); };
                 body.Children.Add(confirmBtn);
             }
             else if (countdown > 0)
@@ -356,43 +189,49 @@ namespace NinjaTrader.NinjaScript.AddOns
                 };
                 cdTimer.Start();
                 win.Closed += (_, __) => cdTimer.Stop();
-                confirmBtn.Click += (_, __) => win.Close();
+                confirmBtn.Click += (_, __) => { AcknowledgeGuardRules(rules); win.Close(); };
                 body.Children.Add(confirmBtn);
             }
             else
             {
                 var confirmBtn = BuildGuardButton("I acknowledge", true, true);
-                confirmBtn.Click += (_, __) => win.Close();
+                confirmBtn.Click += (_, __) => { AcknowledgeGuardRules(rules); win.Close(); };
                 body.Children.Add(confirmBtn);
             }
 
             _activeGuardDialog = win;
-            // Clears the single-dialog flag and lifts the entry block however the card closes,
-            // including by Close from other code.
+            // Clears the single-dialog flag however the card closes, including by Close from other
+            // code; only the confirm button acknowledges.
             win.Closed += (_, __) =>
             {
                 _activeGuardDialog    = null;
                 _guardAcknowledgeOpen = false;
-                if (blockTrades) _guardEngine?.SetAcknowledgeBlock(false);
             };
             win.Show();
         }
 
-        private void ShowGuardCountdown(GuardTrigger trigger)
+        // Tells the runtime the trader acknowledged these rules, which ends their acknowledge block.
+        private void AcknowledgeGuardRules(List<GuardRule> rules)
+        {
+            try { _guardRuntime?.OnAcknowledged(rules.Select(r => r.Id).ToList()); }
+            catch (Exception ex) { LogMonitorException("AcknowledgeGuardRules", ex); }
+        }
+
+        private void ShowGuardCountdown(List<GuardRule> rules)
         {
             if (_guardAcknowledgeOpen) return;
             _guardAcknowledgeOpen = true;
 
             // Cooling down always lasts at least 5 s, even when the rule asks for less or for
             // none.
-            int countdown = Math.Max(5, trigger.Rule.CountdownSeconds);
+            int countdown = Math.Max(5, rules.Max(r => r.CountdownSeconds));
 
             StackPanel body;
             var win = BuildGuardCard("Cooling Down", 420, false, out body);
 
             body.Children.Add(new System.Windows.Controls.TextBlock
             {
-                Text         = trigger.Message,
+                Text         = string.Join("\n\n", rules.Select(GuardMessageFor)),
                 Foreground   = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE6, 0xE6, 0xE6)),
                 FontFamily   = new FontFamily("Segoe UI"),
                 FontSize     = 13,
@@ -416,7 +255,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Closing is only possible through this button, since the card has no close control,
             // so it stays disabled until the timer finishes.
             var btn = BuildGuardButton($"Wait… ({countdown}s)", true, false);
-            btn.Click += (_, __) => win.Close();
+            btn.Click += (_, __) => { AcknowledgeGuardRules(rules); win.Close(); };
             body.Children.Add(btn);
 
             _activeGuardDialog = win;
@@ -450,15 +289,19 @@ namespace NinjaTrader.NinjaScript.AddOns
             win.Closed += (_, __) => timer.Stop();
         }
 
-        // Emergency Disconnect pre-flight: if the trader has open positions the Guard should
-        // NOT just tear down the live session. Give them a countdown with a FLATTEN ALL escape
-        // hatch. DoExecuteDisconnect fires once positions are flat or Flatten All is used; if the
-        // clock runs out while positions remain open, a secondary confirmation is shown instead.
-        private void ShowGuardDisconnectPreflight(GuardTrigger trigger)
+        // Emergency Disconnect pre-flight for a fired Disconnect rule: if the trader has open
+        // positions the Guard should NOT just tear down the live session. Give them a countdown
+        // with a FLATTEN ALL escape hatch. ExecuteDisconnectForPause fires once positions are flat
+        // or Flatten All is used; if the clock runs out while positions remain open, DormeVel.6.cs's
+        // pre-flight asks once more instead. ApplyHoldTransitions, which ExecuteGuardStep runs
+        // right after this card, disconnects by itself when nothing is open or when the rule
+        // flattens first, so this card stands aside then and the broker is disconnected once.
+        private void ShowGuardDisconnectPreflight(GuardRule rule, string message)
         {
-            // A lock of zero or less is raised to 1 minute, so a disconnect always locks for at
-            // least one minute.
-            int lockMins = Math.Max(1, trigger.Rule.LockMinutes);
+            // Nothing to do when the broker is already off or the rule's own flatten leads.
+            if (rule == null || rule.AutoFlattenOnPause || !AnyConnectionUp()) return;
+            // The disconnect hold is read again when the disconnect is due; the one ending last wins.
+            Func<GuardHold> liveHold = () => CurrentHolds().Where(IsDisconnectHold).OrderByDescending(h => h.UntilUtc).FirstOrDefault();
 
             // Count open contracts across all subscribed accounts — snapshot under lock to avoid
             // InvalidOperationException from concurrent OrderUpdate / Bar event mutations.
@@ -482,14 +325,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 catch { }
             }
 
-            // Flat already — nothing to manage, disconnect straight away.
+            // Flat already — nothing to manage: ApplyHoldTransitions disconnects straight away,
+            // with no popup.
             if (openContracts == 0)
-            {
-                // Disconnects with no popup, and _guardAcknowledgeOpen is never set, so this path
-                // can run even while another Guard card is open.
-                DoExecuteDisconnect(lockMins, trigger.Message, trigger.Rule.Name);
                 return;
-            }
 
             // The grace window is fixed at 60 s; CountdownSeconds on the rule has no effect here.
             const int popupSecs = 60;
@@ -500,7 +339,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             body.Children.Add(new System.Windows.Controls.TextBlock
             {
-                Text         = trigger.Message,
+                Text         = message,
                 Foreground   = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE6, 0xE6, 0xE6)),
                 FontFamily   = new FontFamily("Segoe UI"),
                 FontSize     = 13,
@@ -561,11 +400,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             btnPanel.Children.Add(manualBtn);
             body.Children.Add(btnPanel);
 
-            // Fires DoExecuteDisconnect exactly once (guarded against multiple paths:
+            // Fires ExecuteDisconnectForPause exactly once (guarded against multiple paths:
             // positions going flat during the countdown, Flatten All).
             bool disconnectFired = false;
-            // Both Flatten All and a flat recount reach this; the flag keeps DoExecuteDisconnect
-            // from running twice, for example when a tick lands after Flatten All.
+            // Both Flatten All and a flat recount reach this; the flag keeps the disconnect
+            // from running twice, for example when a tick lands after Flatten All. A hold that has
+            // ended, or a broker another card already took off, gets no disconnect.
             Action fireDisconnect = () =>
             {
                 if (disconnectFired) return;
@@ -573,7 +413,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // The card closes before the disconnect runs; closing it does not stop the timer,
                 // which is why each tick checks disconnectFired first.
                 win.Close();
-                DoExecuteDisconnect(lockMins, trigger.Message, trigger.Rule.Name);
+                GuardHold live = liveHold();
+                if (live != null && AnyConnectionUp())
+                    ExecuteDisconnectForPause(rule, live);
             };
 
             // Flattens each account by the instruments it holds right now, not by the count taken
@@ -605,8 +447,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 fireDisconnect();
             };
 
-            // Only changes the button's look; the countdown keeps running and the secondary
-            // confirmation still follows if positions stay open.
+            // Only changes the button's look; the countdown keeps running and DormeVel.6.cs's
+            // pre-flight still follows if positions stay open.
             manualBtn.Click += (_, __) =>
             {
                 manualBtn.IsEnabled = false;
@@ -621,7 +463,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             timer.Tick += (_, __) =>
             {
                 // A flat recount or Flatten All may already have fired the disconnect; stopping
-                // here keeps a late tick from recounting or opening the secondary confirmation.
+                // here keeps a late tick from recounting or opening the next pre-flight.
                 if (disconnectFired) { timer.Stop(); return; }
 
                 // Recount — the trader may have closed positions manually during the window.
@@ -657,7 +499,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 posWarning.Text   = $"You have {current} open contract{(current == 1 ? "" : "s")}. Guard will disconnect in:";
 
                 // When the 60 s run out with contracts still open, this card closes and the
-                // secondary confirmation decides, so nothing here disconnects with an open
+                // pre-flight of DormeVel.6.cs decides, so nothing here disconnects with an open
                 // position.
                 if (remaining <= 0)
                 {
@@ -665,10 +507,16 @@ namespace NinjaTrader.NinjaScript.AddOns
                     win.Close();
                     // Passes the latest recount rather than the opening count, so the confirmation
                     // shows what is open now.
-                    ShowDisconnectSecondaryConfirm(lockMins, trigger.Message, current, trigger.Rule.Name);
+                    ShowTradingPauseDisconnectPreflight(rule, liveHold(), portSnapGuard, current);
                 }
             };
             timer.Start();
+        }
+
+        // True while any connection is connected or connecting, i.e. there is a broker to take off.
+        private static bool AnyConnectionUp()
+        {
+            return Connection.Connections.Any(c => c.Status == ConnectionStatus.Connected || c.Status == ConnectionStatus.Connecting);
         }
     }
 }

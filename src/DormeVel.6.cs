@@ -17,9 +17,6 @@ using NinjaTrader.Gui.Chart;
 using NinjaTrader.Gui.Tools;
 using NinjaTrader.Data;
 using NinjaTrader.NinjaScript;
-using NinjaTrader.NinjaScript.AddOns.PsiMveLogic;
-using PsiInv = NinjaTrader.NinjaScript.AddOns.PsiMveLogic.PsiInvariants;
-using PsiGeom = NinjaTrader.NinjaScript.AddOns.PsiMveLogic.PsiCardGeometry;
 
 namespace NinjaTrader.NinjaScript.AddOns
 {
