@@ -38,7 +38,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// TradingDay), from the fill's platform time. MinValue for a fill without a time, which
         /// is also the "no session yet" mark, so such a fill rolls nothing.
         /// </summary>
-        private static DateTime GetSessionAnchorDate(DateTime fillTime)
+        internal static DateTime GetSessionAnchorDate(DateTime fillTime)
         {
             if (fillTime == default(DateTime)) return DateTime.MinValue;
             return TradingDay.Of(PlatformTimeToUtc(fillTime));

@@ -799,7 +799,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// Convert a platform timestamp to UTC using the platform's configured
         /// time zone, falling back to the machine's local zone.
         /// </summary>
-        private static DateTime PlatformTimeToUtc(DateTime t)
+        internal static DateTime PlatformTimeToUtc(DateTime t)
         {
             // Default stays default rather than being shifted by a zone offset.
             if (t == default(DateTime)) return default(DateTime);
@@ -919,7 +919,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return _practiceByAccount.GetOrAdd(acct.Name, _ => ClassifyPractice(acct));
         }
 
-        private static bool ClassifyPractice(Account acct)
+        internal static bool ClassifyPractice(Account acct)
         {
             try
             {

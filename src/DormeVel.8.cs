@@ -421,7 +421,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		/// Compares numerically part by part, so "1.10.0" is newer than "1.9.5". Any parse failure,
 		/// or equal versions, returns false.
 		/// </summary>
-		private static bool IsNewerVersion(string candidate, string current)
+		internal static bool IsNewerVersion(string candidate, string current)
 		{
 			try
 			{
@@ -442,7 +442,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		/// The key match ignores case. Only spaces and tabs are skipped after the colon. The value
 		/// ends at the next double quote.
 		/// </summary>
-		private static string ExtractJsonField(string json, string field)
+		internal static string ExtractJsonField(string json, string field)
 		{
 			if (string.IsNullOrEmpty(json)) return null;
 			string key = "\"" + field + "\":";
