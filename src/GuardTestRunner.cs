@@ -1315,9 +1315,9 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             Title("G075 — ShouldRejectByPolicy: blocked entry TYPE cancelled; exits/brackets/other types pass");
             // Arguments: action, OCO id, order state, position, order type, quantity, blocked
-            // types, size cap. Only Initialized orders are judged. An empty OCO id means the order
+            // types, size cap. Only Submitted and Working orders are judged. An empty OCO id means the order
             // is not a bracket leg.
-            var entry = NinjaTrader.Cbi.OrderState.Initialized;
+            var entry = NinjaTrader.Cbi.OrderState.Submitted;
             // The blocklist holds "Market". At position 0, Buy and Sell are both entries, so both
             // are rejected.
             var market = new string[] { "Market" };
@@ -1350,10 +1350,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G075 SAFETY Market bracket leg passes",
                 !GuardOrderPolicy.ShouldRejectByPolicy(
                     NinjaTrader.Cbi.OrderAction.Buy, "OCO1", entry, 0, "Market", 1, market, 0));
-            // Wrong state (Submitted) is not touched.
-            Assert("G075 wrong state (Submitted) not touched",
+            // Wrong state (Initialized) is not touched.
+            Assert("G075 wrong state (Initialized) not touched",
                 !GuardOrderPolicy.ShouldRejectByPolicy(
-                    NinjaTrader.Cbi.OrderAction.Buy, "", NinjaTrader.Cbi.OrderState.Submitted, 0, "Market", 1, market, 0));
+                    NinjaTrader.Cbi.OrderAction.Buy, "", NinjaTrader.Cbi.OrderState.Initialized, 0, "Market", 1, market, 0));
             // No blocklist and no size cap → never blocks.
             Assert("G075 null blocklist never blocks",
                 !GuardOrderPolicy.ShouldRejectByPolicy(
@@ -1367,7 +1367,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Only a quantity strictly above the cap is rejected: 3 over 2 rejects, while 2 and 1
             // pass. A cap of 0 turns the size check off.
             Title("G076 — ShouldRejectByPolicy: per-order qty over cap cancelled; at/under passes; exits always pass");
-            var entry = NinjaTrader.Cbi.OrderState.Initialized;
+            var entry = NinjaTrader.Cbi.OrderState.Submitted;
             // qty 3 over cap 2 → reject. (Limit is not a blocked type here, so this isolates size.)
             Assert("G076 entry qty 3 over cap 2 → reject",
                 GuardOrderPolicy.ShouldRejectByPolicy(
