@@ -318,13 +318,17 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
 
         // ---------------------------------------------------------------- job 6: the acceptance suite
 
+        // Kept apart so the runner's desktop folder is read only after the test has set it.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static string RunSuite() => GuardTestRunner.RunAll();
+
         [Fact]
         public void AcceptanceSuiteRunsEveryScenarioAndWritesItsResults()
         {
             string desk = Path.Combine(_root, "desktop");
             Directory.CreateDirectory(desk);
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desk);   // Mono's desktop folder
-            string log = GuardTestRunner.RunAll();
+            string log = RunSuite();
 
             Match done = Regex.Match(log, @"Completed: passed=(\d+)  failed=(\d+)  total=(\d+)");
             Assert.True(done.Success);
