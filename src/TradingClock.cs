@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using NinjaTrader.Cbi;
+using NinjaTrader.Core;
 
 namespace NinjaTrader.NinjaScript.AddOns
 {
@@ -87,8 +88,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         /// <summary>
         /// The platform "now" that follows the fills: the last fill's platform time plus the
-        /// wall-clock time passed since it was recorded. Without a fill anchor it is the local
-        /// clock.
+        /// wall-clock time passed since it was recorded. Without a fill anchor it is the platform's
+        /// clock (Globals.Now).
         /// </summary>
         public DateTime FillAlignedTime
         {
@@ -96,7 +97,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 lock (_sync)
                 {
-                    if (_lastFillPlatformTime == DateTime.MinValue) return DateTime.Now;
+                    if (_lastFillPlatformTime == DateTime.MinValue) return Globals.Now;
                     double elapsed = (double)(Stopwatch.GetTimestamp() - _anchorWallTimestamp) / Stopwatch.Frequency;
                     return _lastFillPlatformTime.AddSeconds(Math.Max(0.0, elapsed));
                 }
@@ -118,7 +119,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
         }
 
-        /// <summary>Drops the fill anchor; <see cref="FillAlignedTime"/> falls back to the local clock.</summary>
+        /// <summary>Drops the fill anchor; <see cref="FillAlignedTime"/> falls back to the platform's clock.</summary>
         public void ClearFillAnchor()
         {
             lock (_sync)
