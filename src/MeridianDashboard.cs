@@ -485,6 +485,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (preview > 0)
                     Line(_licenseInfo, "Guard preview: " + preview + " day(s) left");
             }
+            if (_dataDir != null)
+                Line(_licenseInfo, "Licence key file (read at start): " + Path.Combine(_dataDir, LicenseManager.KeyFileName));
             Line(_licenseInfo, "Version " + DormeVel.ProductVersion + " (client " + LicenseManager.ClientVersion + ")");
             if (!string.IsNullOrEmpty(_updateVersion))
             {
