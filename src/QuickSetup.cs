@@ -70,7 +70,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         /// <summary>
         /// Writes the answers into the profile and the Guard and saves them. A planned minimum above
-        /// the new maximum (trades or contracts) is brought down to it.
+        /// the new maximum (trades or contracts) is brought down to it. The Guard itself refuses to
+        /// loosen its limits while Strict Lock holds.
         /// </summary>
         /// <exception cref="ArgumentException">When Check finds an answer that cannot be used.</exception>
         public void Apply(StrategyProfile profile, GuardEngine guard, Action<string> log)
@@ -99,10 +100,13 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             if (guard != null)
             {
+                // Each setting saves the Guard's file; while Strict Lock holds the Guard refuses a
+                // looser one, and that refusal is logged.
                 guard.EnforceOrderLimits = EnforceOrderLimits;
-                guard.DailyTradeLimit = DailyTradeLimit;
-                guard.HardMaxContracts = HardMaxContracts;
-                guard.SaveConfig();
+                if (!guard.TrySetDailyTradeLimit(DailyTradeLimit))
+                    log?.Invoke("[Setup] The Guard kept its daily trade limit of " + guard.DailyTradeLimit + " (Strict Lock is engaged).");
+                if (!guard.TrySetHardMaxContracts(HardMaxContracts))
+                    log?.Invoke("[Setup] The Guard kept its contract cap of " + guard.HardMaxContracts + " (Strict Lock is engaged).");
             }
 
             log?.Invoke(string.Format(
