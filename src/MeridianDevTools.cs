@@ -12,7 +12,7 @@ namespace NinjaTrader.NinjaScript.AddOns
     /// </summary>
     public static class MeridianDevTools
     {
-        /// <summary>Run RunPsiV1Tests at start.</summary>
+        /// <summary>Run <see cref="RunPsiV1Tests"/> at start.</summary>
         public static bool PsiV1RunOnStartup = false;
 
         /// <summary>Run <see cref="RunFlattenTests"/> at start.</summary>
@@ -20,6 +20,77 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         /// <summary>Where the results files go; the Desktop unless set.</summary>
         internal static string ResultsFolder { get; set; }
+
+        /// <summary>
+        /// Drives a fresh <see cref="PsiEngineV2"/> (default profile, empty baseline) through the
+        /// behaviours PSI must answer — a revenge re-entry, an oversized entry, a stop too far, a
+        /// position left without a stop, the daily loss limit, recovery with time, a new session
+        /// and the overnight decay — and writes each case's PASS/FAIL to PsiTestResults.txt.
+        /// </summary>
+        public static void RunPsiV1Tests()
+        {
+            var r = new Results("PSI engine");
+            DateTime t0 = DateTime.Today.AddHours(10);
+
+            PsiEngineV2 e = NewEngine();
+            e.ProcessExecution(-100, 1, t0, false, 60, null, 1, ExitKind.Manual, true, -100);
+            double before = e.CurrentPsi;
+            double psi = Enter(e, t0.AddSeconds(30), 1);
+            r.Check("a re-entry 30 s after a loss lowers PSI (D1 Revenge)", psi < before && e.DebtD1 > 0);
+
+            e = NewEngine();
+            psi = Enter(e, t0, 3, PositionSnapshot.Create("Sim101::ES", 0, t0, t0, true, 3));
+            r.Check("a 3-lot over SizeMax 2 lowers PSI (D3 Oversize, class A)",
+                psi < 100 && e.DebtD3 > 0 && e.GetDimLastClass(3) == CommitClass.A);
+
+            e = NewEngine();
+            Enter(e, t0, 1);
+            e.ProcessOrderChange("stop-1", 40);
+            r.Check("a stop 40 ticks away over SlTicksMax 20 lowers PSI (D2 StopMgmt)", e.CurrentPsi < 100 && e.DebtD2 > 0);
+
+            e = NewEngine();
+            Enter(e, t0, 1);
+            var naked = new List<PositionSnapshot> { PositionSnapshot.Create("Sim101::ES", 0, t0, t0.AddSeconds(5), false, 1) };
+            e.PollPositions(naked, t0.AddSeconds(5), out bool nakedFirst);
+            double early = e.CurrentPsi;
+            e.PollPositions(naked, t0.AddSeconds(30), out bool nakedLater);
+            r.Check("a position without a stop is naked, and after the grace lowers PSI (D2)",
+                nakedFirst && nakedLater && early == 100 && e.CurrentPsi < early);
+
+            e = NewEngine();
+            e.ProcessExecution(-600, 1, t0, false, 60, null, 1, ExitKind.Stop, true, -600);
+            e.MarkMaxDailyLossBreach(t0.AddSeconds(1));
+            double breached = e.CurrentPsi;
+            r.Check("the daily loss limit takes PSI to the breach level (D6 RuleViol)",
+                e.SessionNetPnl == -600 && breached <= e.Config.DailyLossBreachPsi + 1e-9 && e.DebtD6 > 0);
+
+            e.PollPositions(new List<PositionSnapshot>(), t0.AddMinutes(30), out bool _);
+            r.Check("PSI recovers with time", e.CurrentPsi > breached);
+
+            e.StartNewSession(62.5);
+            r.Check("a new session starts from the PSI it is seeded with", Math.Abs(e.CurrentPsi - 62.5) < 1e-9 && e.SessionEntryCount == 0);
+
+            e.StartNewSession(60);
+            e.ApplyOvernightDecay(e.Config.OvernightHalfLifeHours);
+            r.Check("one overnight half-life halves the PSI deficit", Math.Abs(e.CurrentPsi - 80) < 1e-6);
+
+            r.Write("PsiTestResults.txt");
+        }
+
+        private static PsiEngineV2 NewEngine()
+        {
+            var profile = new StrategyProfile();
+            var engine = new PsiEngineV2(profile, new TradeBaseline(), PsiEngineV2Config.FromProfile(profile));
+            engine.StartNewSession(100.0);
+            return engine;
+        }
+
+        // An entry fill that opens a new trade, as DormeVel feeds it.
+        private static double Enter(PsiEngineV2 e, DateTime t, double qty, params PositionSnapshot[] open)
+        {
+            e.ProcessExecution(0, qty, t, false, 0, open, 1, ExitKind.None, true, 0);
+            return e.OnLifecycleAdd(t);
+        }
 
         /// <summary>
         /// Drives <see cref="FlattenVerifier"/> through scripted broker counts with the add-on's
