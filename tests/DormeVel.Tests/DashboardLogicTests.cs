@@ -80,5 +80,42 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.NotNull(answers.Check());
             Assert.False(File.Exists(StrategyProfile.ProfilePath));
         }
+
+        [Fact]
+        public void DiagnosticsExportWritesEverySectionAndHidesNothingMissing()
+        {
+            var s = new DiagnosticsSnapshot
+            {
+                ProductVersion = "1.7.0",
+                ExportTimeUtc = new DateTime(2026, 1, 13, 15, 4, 5, DateTimeKind.Utc),
+                ActiveAccounts = new[] { "Sim101", "Apex-1" },
+                CurrentPsi = 64.3,
+                Evidence = new double[8],
+                SeverityPct = new double[8],
+                PeakSeverityPct = new double[8],
+                DimLastClass = new[] { null, "A", "-", "-", "-", "-", "-", "B" },
+                RecentCommits = new[] { new CommitEventLine { TimeLocal = "10:02:03.004", Dim = 1, Class = "A", Amount = 0.5, Pressure = 1.25 } },
+                GuardRules = new[] { new GuardRuleLine { Enabled = true, Name = "Three losses", Action = "TradingPause", LastTriggeredThisSession = true, Conditions = "[ALL] ConsecutiveLossesAtLeast >= 3" } },
+                IntegrityStatus = "OK — no violations"
+            };
+            s.SeverityPct[1] = 42.5;
+
+            string text = DiagnosticsReport.Format(s);
+            Assert.Contains("1.7.0, exported 2026-01-13 15:04:05 UTC", text);
+            Assert.Contains("Accounts: Sim101, Apex-1", text);
+            Assert.Contains("PSI 64.3", text);
+            Assert.Contains("D1: evidence 0.000 · severity 42.5% · peak 0.0 · last A", text);
+            Assert.Contains("D7: evidence 0.000 · severity 0.0% · peak 0.0 · last B", text);
+            Assert.Contains("commit 10:02:03.004 D1 [A] E+=0.500 P=1.25", text);
+            Assert.Contains("[on]  Three losses — TradingPause (fired this session) — [ALL] ConsecutiveLossesAtLeast >= 3", text);
+            Assert.Contains("OK — no violations", text);
+
+            // A snapshot taken with no engine, session or Guard still exports.
+            string bare = DiagnosticsReport.Format(new DiagnosticsSnapshot());
+            Assert.Contains("Accounts: (none)", bare);
+            Assert.Contains("[Guard rules]\r\n(none)", bare);
+            Assert.Contains("(not checked)", bare);
+            Assert.Equal("", DiagnosticsReport.Format(null));
+        }
     }
 }
