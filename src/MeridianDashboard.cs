@@ -342,7 +342,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     {
                         CommitEvent c = commits[i];
                         Line(_psiInfo, string.Format(CultureInfo.InvariantCulture, "   {0:HH:mm:ss}  D{1} [{2}]  E+={3:F3}  P={4:F2}",
-                            c.Time.ToLocalTime(), c.Dim, c.Kind, c.Amount, c.Pressure));
+                            c.Time, c.Dim, c.Kind, c.Amount, c.Pressure));
                     }
                 }
             }, _psiInfo);
