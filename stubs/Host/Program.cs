@@ -37,7 +37,7 @@ namespace NinjaTrader.Host
                 // A connection comes up with its account; the add-on subscribes the account.
                 Connection connection = Connection.Connect(new ConnectOptions { Name = "Simulated Data Feed" });
                 var account = new Account("Sim101", connection);
-                var master = new MasterInstrument("MES", InstrumentType.Future, 0.25, 5.0);
+                new MasterInstrument("MES", InstrumentType.Future, 0.25, 5.0);
                 Instrument mes = Instrument.GetInstrument("MES 03-26", true);
                 MarketData.Push(mes, MarketDataType.Last, 5000.00);
                 // Fills inside the first seconds after subscribing count as re-delivered history.
