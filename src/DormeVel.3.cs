@@ -47,10 +47,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 _guardEngine?.Tick();
                 // PSI reads as 100 when no engine exists.
                 double psi = _engine != null ? _engine.CurrentPsi : 100.0;
-                _guardRuntime?.OnTick(psi, null);
+                // Each book gets the unrealized P&L of its accounts' open positions.
+                List<Account> markAccounts;
+                lock (_accountsLock) markAccounts = new List<Account>(_subscribedAccounts);
+                ReadLegMarks(markAccounts, out List<LegMark> liveMarks, out List<LegMark> replayMarks);
+                _guardRuntime?.OnTick(psi, liveMarks);
                 // Market Replay runtime runs the SAME rules over its own book on
                 // the same elapsed-time basis.
-                ReplayRuntime()?.OnTick(psi, null);
+                ReplayRuntime()?.OnTick(psi, replayMarks);
                 SyncPriceFeed();
                 MaybeEndReplayWindow();
 
