@@ -346,5 +346,30 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal(new[] { FlattenStatus.Pending, FlattenStatus.Pending, FlattenStatus.Pending, FlattenStatus.ConfirmedFlat },
                 new[] { w.Tick(), w.Tick(), w.Tick(), w.Tick() });
         }
+
+        [Fact]
+        public void SelfTestsAreOffByDefaultAndWriteTheirResults()
+        {
+            Assert.False(MeridianDevTools.FlattenRunOnStartup);
+            Assert.False(MeridianDevTools.PsiV1RunOnStartup);
+            string dir = Path.Combine(Path.GetTempPath(), "dv-dev-" + Guid.NewGuid().ToString("N"));
+            MeridianDevTools.ResultsFolder = dir;
+            try
+            {
+                MeridianDevTools.RunFlattenTests();
+                string[] lines = File.ReadAllLines(Path.Combine(dir, "FlattenVerifierTestResults.txt"));
+                Assert.Equal("ALL 6 PASSED", lines.Last());
+                Assert.Equal(6, lines.Count(l => l.StartsWith("PASS  ")));
+                MeridianDevTools.RunPsiV1Tests();
+                lines = File.ReadAllLines(Path.Combine(dir, "PsiTestResults.txt"));
+                Assert.Equal("ALL 8 PASSED", lines.Last());
+                Assert.StartsWith("PSI engine self-test", lines[0]);
+            }
+            finally
+            {
+                MeridianDevTools.ResultsFolder = null;
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
     }
 }
