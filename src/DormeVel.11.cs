@@ -173,7 +173,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 // CheckAndFireAlerts moves _prevAlertZone only when it fires a zone alert.
                 PsiZone zoneBefore = _prevAlertZone;
-                CheckAndFireAlerts(psi, scores[0], scores[1], scores[2], scores[3], scores[4], scores[5], scores[6], classANotifFired);
+                // The alerts take the scores as percentages (SeverityPct's scale); the HUD keeps 0..1.
+                CheckAndFireAlerts(psi, scores[0] * 100.0, scores[1] * 100.0, scores[2] * 100.0, scores[3] * 100.0,
+                    scores[4] * 100.0, scores[5] * 100.0, scores[6] * 100.0, classANotifFired);
                 if (_prevAlertZone != zoneBefore && _prevAlertZone != PsiZone.Stable)
                     _currentSession.IncrementAlertsFired();
             }

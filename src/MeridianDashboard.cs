@@ -352,7 +352,16 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             _dataInfo.Children.Clear();
             Line(_dataInfo, "Baseline sessions learned: " + (_baseline != null ? _baseline.SessionCount.ToString(CultureInfo.InvariantCulture) : "—"));
-            Line(_dataInfo, "Sessions in history: " + (_historyStore != null && _historyStore.Sessions != null ? _historyStore.Sessions.Count.ToString(CultureInfo.InvariantCulture) : "—"));
+            SessionHistoryEntry[] past = _historyStore != null && _historyStore.Sessions != null ? _historyStore.Sessions.ToArray() : null;
+            Line(_dataInfo, "Sessions in history: " + (past != null ? past.Length.ToString(CultureInfo.InvariantCulture) : "—"));
+            // The history keeps the sessions oldest first; they are listed newest first.
+            for (int i = (past != null ? past.Length : 0) - 1; i >= 0; i--)
+            {
+                SessionHistoryEntry h = past[i];
+                Line(_dataInfo, string.Format(CultureInfo.InvariantCulture,
+                    "   {0:ddd d MMM yyyy} · trades {1} · wins {2} · P&L {3:F2} · PSI start {4:F1} / low {5:F1} / final {6:F1} · alerts {7}",
+                    h.Date, h.TotalTrades, h.WinTrades, h.TotalPnl, h.StartPsi, h.MinPsi, h.FinalPsi, h.AlertsFired));
+            }
             DisplaySettings display = _host != null ? _host.CurrentDisplaySettings : null;
             if (display != null && _uiScale.SelectedItem == null)
                 _uiScale.SelectedItem = display.UiScale.ToString("0.##", CultureInfo.InvariantCulture);

@@ -231,9 +231,19 @@ namespace NinjaTrader.NinjaScript.AddOns
             ShowTradePace();
         }
 
-        /// <summary>The last round trip: the session's trade count, its direction and its P&amp;L.</summary>
+        /// <summary>
+        /// The last round trip: the session's trade count, its direction and its P&amp;L. Safe from
+        /// any thread: the account's fill handler calls it from NinjaTrader's event thread, so off
+        /// the HUD's own thread the work is queued on its Dispatcher.
+        /// </summary>
         public void UpdateLastTradeContext(int tradeNumber, string direction, double pnl)
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                if (Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished) return;
+                Dispatcher.BeginInvoke(new Action(() => UpdateLastTradeContext(tradeNumber, direction, pnl)));
+                return;
+            }
             _lastTradeText.Text = string.Format(CultureInfo.InvariantCulture, "Last trade #{0}: {1} {2}{3:F2}",
                 tradeNumber, direction, pnl >= 0 ? "+" : "", pnl);
         }
