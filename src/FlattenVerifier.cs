@@ -45,8 +45,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         public FlattenVerifier(Func<int> openCount, Action act, int maxAttempts, int ticksPerAttempt, int maxTicks,
             Func<bool> closeWorking, int confirmReads)
         {
-            _openCount = openCount ?? throw new ArgumentNullException(nameof(openCount));
-            _act = act ?? throw new ArgumentNullException(nameof(act));
+            _openCount = openCount;
+            _act = act;
             _maxAttempts = Math.Max(1, maxAttempts);
             _ticksPerAttempt = Math.Max(1, ticksPerAttempt);
             _maxTicks = Math.Max(1, maxTicks);

@@ -84,7 +84,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// </summary>
         public DateTime? ReplayWallNowUtc { get; set; }
 
-        /// <summary>The live price board, for the price rules' status.</summary>
+        /// <summary>The live price board, the one the add-on hands the runtime.</summary>
         public GuardPriceBoard PriceBoard { get; set; }
 
         // ------------------------------------------------------------------ settings
@@ -219,12 +219,6 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// <summary>The most contracts one position may hold; 0 = no cap.</summary>
         public int HardMaxContracts { get { lock (_lock) return _cfg.HardMaxContracts; } }
 
-        /// <summary>Minutes new decisions wait after a trade closes; 0 = none.</summary>
-        public int WaitAfterTradeMinutes { get { lock (_lock) return _cfg.WaitAfterTradeMinutes; } }
-
-        /// <summary>Entry order types refused (matched without regard to case).</summary>
-        public List<string> BlockedEntryOrderTypes { get { lock (_lock) return new List<string>(_cfg.BlockedEntryOrderTypes); } }
-
         /// <summary>Sets the wait after a trade; a shorter wait is refused while Strict Lock holds.</summary>
         public bool TrySetWaitAfterTrade(int minutes)
         {
@@ -241,20 +235,6 @@ namespace NinjaTrader.NinjaScript.AddOns
         public bool TrySetHardMaxContracts(int cap)
         {
             return TrySetLimit(cap, c => c.HardMaxContracts, (c, v) => c.HardMaxContracts = v, loosensUp: true);
-        }
-
-        /// <summary>Sets the blocked entry order types; dropping one is refused while Strict Lock holds.</summary>
-        public bool TrySetBlockedEntryTypes(IEnumerable<string> types)
-        {
-            var list = (types ?? Enumerable.Empty<string>()).Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim()).ToList();
-            lock (_lock)
-            {
-                bool drops = _cfg.BlockedEntryOrderTypes.Any(o => !list.Any(n => string.Equals(n, o, StringComparison.OrdinalIgnoreCase)));
-                if (drops && StrictActiveLocked(_clock.UtcNow)) return false;
-                _cfg.BlockedEntryOrderTypes = list;
-            }
-            SaveConfig();
-            return true;
         }
 
         // loosensUp: a larger value is looser (a limit or cap); otherwise a smaller one is (a wait).
@@ -689,27 +669,6 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
         }
 
-        /// <summary>
-        /// Sets today's direction (until the 17:00 New York close), for one root or, with none,
-        /// for every root. While Strict Lock holds, a running lock cannot be changed or lifted.
-        /// </summary>
-        public bool TrySetDirection(DayDirection side, string root = null)
-        {
-            lock (_lock)
-            {
-                DateTime now = _clock.UtcNow;
-                bool running = _dirSide != DayDirection.Neutral && now < _dirUntilUtc;
-                if (running && StrictActiveLocked(now) && (side != _dirSide || InstrumentRoot.Of(root) != _dirRoot)) return false;
-                _dirSide = side;
-                _dirRoot = InstrumentRoot.Of(root);
-                _dirDay = TradingDay.Of(now);
-                _dirUntilUtc = TradingDay.EndUtc(now);
-                _dirRefused = 0;
-            }
-            Changed();
-            return true;
-        }
-
         // ------------------------------------------------------------------ Strict Lock
 
         /// <summary>True while Strict Lock holds: no override, no loosening, no release of accounts.</summary>
@@ -788,28 +747,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                                  .Distinct(StringComparer.Ordinal)
                                  .ToList();
             }
-        }
-
-        /// <summary>Whether a price rule is guarding now, with a line for the Guard page.</summary>
-        public PriceRuleStatus PriceStatusOf(GuardRule rule, DateTime nowUtc)
-        {
-            var st = new PriceRuleStatus { IsPrice = rule != null && rule.IsPriceRule };
-            if (!st.IsPrice) return st;
-            if (rule.PriceRuleRefused) { st.Text = GuardRule.PriceActionNote; return st; }
-            var prices = PriceBoard != null ? PriceBoard.Snapshot(nowUtc) : null;
-            var ctx = new GuardContext { Prices = prices };
-            var parts = new List<string>();
-            bool all = true;
-            foreach (GuardCondition c in rule.Conditions.Where(x => x.IsPrice))
-            {
-                PriceReading p = ctx.PriceOf(c.Instrument);
-                string root = InstrumentRoot.Of(c.Instrument);
-                if (p == null || !p.Live) { all = false; parts.Add(root + ": no live price"); }
-                else parts.Add((string.IsNullOrEmpty(p.Contract) ? root : p.Contract) + " " + FormatPrice(p.Last, p.TickSize));
-            }
-            st.Guarding = all && rule.Enabled;
-            st.Text = string.Join(" · ", parts);
-            return st;
         }
 
         /// <summary>A price on its tick grid with the tick's decimals; without a tick, as short as exact.</summary>

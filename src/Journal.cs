@@ -82,7 +82,6 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// </summary>
         public static void Append(JournalEntry entry, Action<string> warn)
         {
-            if (entry == null) throw new ArgumentNullException(nameof(entry));
             lock (_io)
             {
                 string path = JournalPath;
@@ -90,12 +89,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 entries.Add(entry);
                 XmlDataFile.Save(path, entries);
             }
-        }
-
-        /// <summary>The journal's entries, oldest first; empty when there is none or it cannot be read.</summary>
-        public static List<JournalEntry> Load(Action<string> warn)
-        {
-            lock (_io) return XmlDataFile.Load<List<JournalEntry>>(JournalPath, warn) ?? new List<JournalEntry>();
         }
     }
 }

@@ -56,7 +56,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         public LicenseManager() { }
 
         /// <summary>The version this client reports (header X-App-Version) and compares updates against.</summary>
-        public static string ClientVersion { get { return "1.7.0"; } }
+        public static string ClientVersion { get { return DormeVel.ProductVersion; } }
 
         /// <summary>Binds the data folder (settings, key).</summary>
         public static void SetDataDir(string dataDir) { _dataDir = dataDir; }

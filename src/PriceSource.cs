@@ -54,9 +54,6 @@ namespace NinjaTrader.NinjaScript.AddOns
             _onPrint = onPrint;
         }
 
-        /// <summary>The standing print; NaN when there is none.</summary>
-        public double Last { get { lock (_lock) return _last; } }
-
         /// <summary>A trade print: becomes the standing print and is published.</summary>
         public void OnTrade(double price, DateTime utc)
         {

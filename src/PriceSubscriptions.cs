@@ -30,8 +30,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         public PriceSubscriptions(IPriceSource source, GuardPriceBoard board, Action<string> log, Action onChange)
         {
-            _source = source ?? throw new ArgumentNullException(nameof(source));
-            _board = board ?? throw new ArgumentNullException(nameof(board));
+            _source = source;
+            _board = board;
             _log = log;
             _onChange = onChange;
         }
@@ -40,19 +40,6 @@ namespace NinjaTrader.NinjaScript.AddOns
         public IReadOnlyCollection<string> Subscribed
         {
             get { lock (_lock) return _subs.Keys.ToList(); }
-        }
-
-        /// <summary>The contract a watched root is priced off; for an unwatched root, what the source would pick.</summary>
-        public string ContractOf(string root)
-        {
-            string key = InstrumentRoot.Of(root);
-            lock (_lock)
-            {
-                Sub s;
-                if (_subs.TryGetValue(key, out s)) return s.Contract;
-            }
-            var resolver = _source as IPriceFrontResolver;
-            return resolver != null ? resolver.CurrentContract(key) : null;
         }
 
         /// <summary>Subscribes every root the engine guards and releases every other one.</summary>

@@ -89,9 +89,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         public PsiEngineV2(StrategyProfile profile, TradeBaseline baseline, PsiEngineV2Config config)
         {
-            _profile = profile ?? throw new ArgumentNullException(nameof(profile));
-            _baseline = baseline ?? throw new ArgumentNullException(nameof(baseline));
-            Config = config ?? throw new ArgumentNullException(nameof(config));
+            _profile = profile;
+            _baseline = baseline;
+            Config = config;
         }
 
         public PsiEngineV2Config Config { get; }

@@ -51,10 +51,9 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// <summary>PSI a max daily loss breach brings PSI down to at least (inside Critical).</summary>
         public double DailyLossBreachPsi { get; set; } = 25.0;
 
-        /// <summary>The constants for this profile; a null profile throws.</summary>
+        /// <summary>The constants for this profile.</summary>
         public static PsiEngineV2Config FromProfile(StrategyProfile profile)
         {
-            if (profile == null) throw new ArgumentNullException(nameof(profile));
             double speed = profile.RecoverySpeedMultiplier > 0 ? profile.RecoverySpeedMultiplier : 1.0;
             double sensitivity = profile.Sensitivity == Sensitivity.Low ? 0.7
                                : profile.Sensitivity == Sensitivity.High ? 1.4 : 1.0;

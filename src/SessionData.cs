@@ -86,14 +86,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         /// <summary>Copy of the PSI readings, oldest first.</summary>
         public IReadOnlyList<PsiPoint> PsiHistory { get { lock (_sync) return _psiHistory.ToArray(); } }
-        public IReadOnlyList<SessionTrade> Trades { get { lock (_sync) return _trades.ToArray(); } }
-        public IReadOnlyList<SessionEntry> Entries { get { lock (_sync) return _entries.ToArray(); } }
 
         /// <summary>Copy of the D1..D7 scores summed over every recorded trade and entry.</summary>
         public double[] DimCumScore { get { lock (_sync) return (double[])_dimCumScore.Clone(); } }
 
         public TimeSpan TimeInCaution { get { lock (_sync) return _timeInCaution; } }
-        public TimeSpan TimeInWarning { get { lock (_sync) return _timeInWarning; } }
         public TimeSpan TimeInCritical { get { lock (_sync) return _timeInCritical; } }
 
         public bool HasRecordedTrades() => TotalTrades > 0;

@@ -71,11 +71,5 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (session == null) return;
             SaveDetail(session.Date, BuildSnapshot(session), log);
         }
-
-        /// <summary>The saved detail of a date, or null when there is none or it cannot be read.</summary>
-        public static SessionDetail LoadDetail(DateTime date, Action<string> log)
-        {
-            lock (_io) return XmlDataFile.Load<SessionDetail>(DetailPath(date), log);
-        }
     }
 }

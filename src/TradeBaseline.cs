@@ -7,7 +7,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 {
     /// <summary>
     /// What is normal for this trader, learned from live trading across sessions and saved as
-    /// TradeBaseline.xml in the data folder: trade size, wins and losses, hold times and the gap
+    /// TradeBaseline.xml in the data folder: trade size, losses, loss hold times and the gap
     /// between trades (running mean and spread with WelfordStat), plus lifetime counters. The add-on
     /// stops feeding it for Sim, Playback and test mode.
     /// </summary>
@@ -42,12 +42,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         /// <summary>Contracts per completed trade.</summary>
         public WelfordStat MuSize { get; set; } = new WelfordStat();
-        /// <summary>USD won on a winning trade.</summary>
-        public WelfordStat MuWin { get; set; } = new WelfordStat();
         /// <summary>USD lost on a losing trade, as a positive amount.</summary>
         public WelfordStat MuLoss { get; set; } = new WelfordStat();
-        /// <summary>Seconds a winning trade was held.</summary>
-        public WelfordStat MuHoldWinSec { get; set; } = new WelfordStat();
         /// <summary>Seconds a losing trade was held.</summary>
         public WelfordStat MuHoldLossSec { get; set; } = new WelfordStat();
         /// <summary>Seconds from one round trip's close to the next one's entry.</summary>
@@ -86,23 +82,16 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         /// <summary>
-        /// Learns one completed trade: its size always; a win (positive) feeds the win amount and
-        /// win hold time; a loss (negative P&amp;L) the loss amount and loss hold time; a scratch
-        /// (zero) only the size.
+        /// Learns one completed trade: its size always; a loss (not positive, negative P&amp;L) the
+        /// loss amount and loss hold time; a win or a scratch only the size.
         /// </summary>
         public void UpdateOnExecution(double pnl, double qty, double holdSec, bool positive)
         {
             if (qty > 0) MuSize.Update(qty);
-            bool holdKnown = holdSec > 0 && !double.IsNaN(holdSec);
-            if (positive && pnl > 0)
-            {
-                MuWin.Update(pnl);
-                if (holdKnown) MuHoldWinSec.Update(holdSec);
-            }
-            else if (!positive && pnl < 0)
+            if (!positive && pnl < 0)
             {
                 MuLoss.Update(-pnl);
-                if (holdKnown) MuHoldLossSec.Update(holdSec);
+                if (holdSec > 0 && !double.IsNaN(holdSec)) MuHoldLossSec.Update(holdSec);
             }
         }
 

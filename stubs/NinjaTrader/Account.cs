@@ -25,7 +25,6 @@ namespace NinjaTrader.Cbi
         private readonly object _sync = new object();
         private readonly List<Order> _orders = new List<Order>();
         private readonly List<Position> _positions = new List<Position>();
-        private readonly List<Execution> _executions = new List<Execution>();
 
         /// <summary>
         /// Host: a new account, registered in <see cref="All"/> in place of any account of the same
@@ -35,7 +34,6 @@ namespace NinjaTrader.Cbi
         /// </summary>
         public Account(string name, Connection connection = null)
         {
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("An account needs a name.", nameof(name));
             Name = name;
             DisplayName = name;
             Connection = connection;
@@ -52,7 +50,7 @@ namespace NinjaTrader.Cbi
 
         public string Name { get; }
 
-        public string DisplayName { get; set; }
+        public string DisplayName { get; }
 
         public Connection Connection { get; }
 
@@ -63,9 +61,6 @@ namespace NinjaTrader.Cbi
 
         /// <summary>The open positions (a snapshot); a position that goes flat leaves the list.</summary>
         public IReadOnlyList<Position> Positions { get { lock (_sync) return _positions.ToArray(); } }
-
-        /// <summary>Every execution, oldest first (a snapshot).</summary>
-        public IReadOnlyList<Execution> Executions { get { lock (_sync) return _executions.ToArray(); } }
 
         public event EventHandler<OrderEventArgs> OrderUpdate;
 
@@ -102,14 +97,12 @@ namespace NinjaTrader.Cbi
         /// </summary>
         public void Submit(IEnumerable<Order> orders)
         {
-            if (orders == null) throw new ArgumentNullException(nameof(orders));
             foreach (Order order in orders.ToArray())
             {
                 if (order == null) continue;
                 bool valid;
                 lock (_sync)
                 {
-                    if (order.Account != this) throw new ArgumentException("Order " + order.Id + " belongs to another account.", nameof(orders));
                     if (order.OrderState != OrderState.Initialized) continue;
                     order.Time = Globals.Now;
                     order.OrderState = OrderState.Submitted;
@@ -135,7 +128,6 @@ namespace NinjaTrader.Cbi
         /// <summary>Cancels those of the orders that are this account's and still working.</summary>
         public void Cancel(IEnumerable<Order> orders)
         {
-            if (orders == null) throw new ArgumentNullException(nameof(orders));
             var list = orders.ToArray();
             var cancelled = new List<Order>();
             lock (_sync)
@@ -156,7 +148,6 @@ namespace NinjaTrader.Cbi
         /// </summary>
         public void Flatten(ICollection<Instrument> instruments)
         {
-            if (instruments == null) throw new ArgumentNullException(nameof(instruments));
             foreach (Instrument instrument in instruments.Where(i => i != null).Distinct().ToArray())
             {
                 Order[] working;
@@ -197,14 +188,11 @@ namespace NinjaTrader.Cbi
         /// </summary>
         public void Fill(Order order, int quantity, double price)
         {
-            if (order == null) throw new ArgumentNullException(nameof(order));
             ExecutionEventArgs executionArgs;
             PositionEventArgs positionArgs;
             Order[] ocoRest = null;
             lock (_sync)
             {
-                if (order.Account != this || !_orders.Contains(order))
-                    throw new ArgumentException("Order " + order.Id + " was not submitted on account " + Name + ".", nameof(order));
                 if (!IsWorking(order.OrderState))
                     throw new InvalidOperationException("Order " + order.Id + " is " + order.OrderState + " and cannot fill.");
                 int filled = Math.Min(quantity, order.Quantity - order.Filled);
@@ -216,7 +204,6 @@ namespace NinjaTrader.Cbi
                 var execution = new Execution(
                     Interlocked.Increment(ref _lastExecutionId).ToString(CultureInfo.InvariantCulture), this, order,
                     Globals.Now, order.IsBuy ? MarketPosition.Long : MarketPosition.Short, filled, price);
-                _executions.Add(execution);
                 executionArgs = new ExecutionEventArgs(execution, Operation.Add, false);
                 positionArgs = ApplyToPosition(order.Instrument, order.IsBuy ? filled : -filled, price);
 

@@ -83,8 +83,7 @@ namespace NinjaTrader.Cbi
 
     public enum InstrumentType
     {
-        Future,
-        Stock
+        Future
     }
 
     public enum ConnectionStatus
@@ -135,7 +134,7 @@ namespace NinjaTrader.Cbi
         public string Oco { get; internal set; }
 
         /// <summary>The entry signal of the strategy that placed the order; "" for an order no strategy placed.</summary>
-        public string FromEntrySignal { get; set; } = "";
+        public string FromEntrySignal { get; } = "";
 
         /// <summary>When the order was created, then when it was submitted (platform time).</summary>
         public DateTime Time { get; internal set; }

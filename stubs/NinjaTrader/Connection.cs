@@ -47,7 +47,6 @@ namespace NinjaTrader.Cbi
         /// </summary>
         public static Connection Connect(ConnectOptions options)
         {
-            if (options == null) throw new ArgumentNullException(nameof(options));
             Connection connection;
             lock (Registry)
             {

@@ -14,21 +14,15 @@ namespace NinjaTrader.Core
         /// <summary>The far-future date NinjaTrader uses as "no expiry" (e.g. an order's GTD).</summary>
         public static DateTime MaxDate => new DateTime(2099, 12, 1);
 
-        /// <summary>
-        /// The platform clock. It follows the machine clock unless a host pins it with
-        /// <see cref="FixedNow"/> (as Playback would move it).
-        /// </summary>
-        public static DateTime Now => FixedNow ?? DateTime.Now;
-
-        /// <summary>Host: a pinned platform time; null follows the machine clock.</summary>
-        public static DateTime? FixedNow { get; set; }
+        /// <summary>The platform clock; here it follows the machine clock.</summary>
+        public static DateTime Now => DateTime.Now;
 
         /// <summary>The user's NinjaTrader data folder; a host may point it anywhere.</summary>
         public static string UserDataDir { get; set; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "NinjaTrader 8");
 
         /// <summary>The platform's general options (time zone).</summary>
-        public static GeneralOptions GeneralOptions { get; set; } = new GeneralOptions();
+        public static GeneralOptions GeneralOptions { get; } = new GeneralOptions();
 
         /// <summary>This machine's id: 32 upper-case hex digits derived from machine and user name.</summary>
         public static string GenerateLicenseCode()
@@ -56,23 +50,15 @@ namespace NinjaTrader.Core
     /// platform's registries (Account.All, Connection.Connections, MasterInstrument.All) and
     /// NinjaScript.LogEntries.
     /// </summary>
-    public sealed class SyncList<T> : IReadOnlyList<T>
+    public sealed class SyncList<T> : IEnumerable<T>
     {
         private readonly List<T> _items = new List<T>();
 
-        public int Count { get { lock (_items) return _items.Count; } }
-
-        public T this[int index] { get { lock (_items) return _items[index]; } }
-
         public void Add(T item) { lock (_items) _items.Add(item); }
-
-        public bool Contains(T item) { lock (_items) return _items.Contains(item); }
 
         public bool Remove(T item) { lock (_items) return _items.Remove(item); }
 
         public int RemoveAll(Predicate<T> match) { lock (_items) return _items.RemoveAll(match); }
-
-        public void Clear() { lock (_items) _items.Clear(); }
 
         public T[] ToArray() { lock (_items) return _items.ToArray(); }
 

@@ -40,7 +40,7 @@ namespace NinjaTrader.Data
 
         public MarketData(Instrument instrument)
         {
-            _instrument = instrument ?? throw new ArgumentNullException(nameof(instrument));
+            _instrument = instrument;
             lock (Open) Open.Add(new WeakReference<MarketData>(this));
         }
 
@@ -55,7 +55,6 @@ namespace NinjaTrader.Data
         /// </summary>
         public static void Push(Instrument instrument, MarketDataType marketDataType, double price)
         {
-            if (instrument == null) throw new ArgumentNullException(nameof(instrument));
             if (marketDataType == MarketDataType.Last) instrument.LastPrice = price;
 
             var targets = new List<MarketData>();

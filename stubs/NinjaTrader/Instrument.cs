@@ -18,7 +18,6 @@ namespace NinjaTrader.Cbi
         /// <summary>Host: a new master instrument, registered in <see cref="All"/> in place of any of the same name.</summary>
         public MasterInstrument(string name, InstrumentType instrumentType, double tickSize, double pointValue)
         {
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("A master instrument needs a name.", nameof(name));
             Name = name;
             InstrumentType = instrumentType;
             TickSize = tickSize;
@@ -82,8 +81,8 @@ namespace NinjaTrader.Cbi
 
         public MasterInstrument MasterInstrument { get; }
 
-        /// <summary>The thread that owns the instrument's data; null (the default) means callers run inline.</summary>
-        public Dispatcher Dispatcher { get; set; }
+        /// <summary>The thread that owns the instrument's data; always null here, so callers run inline.</summary>
+        public Dispatcher Dispatcher { get; }
 
         /// <summary>
         /// The last traded price; 0 while none is known. Set by a Last tick pushed with

@@ -11,7 +11,6 @@ namespace NinjaTrader.NinjaScript
     {
         SetDefaults,
         Configure,
-        Active,
         Terminated
     }
 

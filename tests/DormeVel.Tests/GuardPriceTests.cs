@@ -50,12 +50,10 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
 
             var board = new GuardPriceBoard();
             w.Rt.UsePrices(board);
-            w.Engine.PriceBoard = board;
             var logs = new List<string>();
             var subs = new PriceSubscriptions(new NtPriceSource(() => true, logs.Add), board, logs.Add, w.Rt.OnPrices);
             subs.Sync(w.Engine);
             Assert.Equal(new[] { "ZQX" }, subs.Subscribed);
-            Assert.Equal(zqx.FullName, subs.ContractOf("ZQX"));
 
             MarketData.Push(zqx, MarketDataType.Last, 99.0);   // already past the level at first sight: not armed
             MarketData.Push(zqx, MarketDataType.Bid, 98.0);    // a quote is no price
@@ -65,11 +63,9 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             MarketData.Push(zqx, MarketDataType.Last, 99.75);  // crosses
             Assert.Equal(1, w.Fired(below));
             Assert.NotNull(w.HoldOf(below));
-            Assert.True(w.Engine.PriceStatusOf(below, w.Clock.UtcNow).Guarding);
 
             subs.MarkAllUnknown();                             // the feed went down
             Assert.False(board.Snapshot(w.Clock.UtcNow)["ZQX"].Live);
-            Assert.False(w.Engine.PriceStatusOf(below, w.Clock.UtcNow).Guarding);
             MarketData.Push(zqx, MarketDataType.Last, 99.5);   // back, still below: a new reading, not armed
             Assert.Equal(1, w.Fired(below));
             MarketData.Push(zqx, MarketDataType.Last, 101.0);  // backs out past the dead band: re-arms
@@ -117,7 +113,6 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             t.Reset();
             t.OnQuote(t0.AddSeconds(20));
             Assert.Equal(new[] { 20000.25, 20000.25 }, prints);
-            Assert.True(double.IsNaN(t.Last));
             Assert.Equal("20000.25", GuardEngine.FormatPrice(20000.3, 0.25));
             Assert.Equal("1.2345", GuardEngine.FormatPrice(1.2345, 0));
         }

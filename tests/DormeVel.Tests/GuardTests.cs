@@ -155,11 +155,13 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
         [Fact]
         public void HardLimitsRefuseEntriesWithAReasonButNeverExits()
         {
-            var w = World("limits");
+            var w = World("limits", new GuardConfig { EnforceOrderLimits = true, BlockedEntryOrderTypes = { "Market" } });
+            // Today's direction comes back from guard_state.json at start-up.
+            File.WriteAllText(w.StatePath, "{\"v\":1,\"holds\":[],\"queuedAck\":[],\"direction\":{\"side\":\"LongOnly\",\"root\":\"\","
+                + "\"until\":\"" + Close14.ToString("o") + "\"}}");
+            w.Restart();
             GuardEngine e = w.Engine;
-            e.EnforceOrderLimits = true;
             Assert.True(e.TrySetDailyTradeLimit(1) && e.TrySetHardMaxContracts(2) && e.TrySetWaitAfterTrade(10));
-            Assert.True(e.TrySetBlockedEntryTypes(new[] { "Market" }) && e.TrySetDirection(DayDirection.LongOnly));
 
             Assert.Equal("max contracts 2", Order(w, "o1", +1, 3).Reason);
             Assert.Equal("blocked order type market", Order(w, "o2", +1, 1, type: "market").Reason);

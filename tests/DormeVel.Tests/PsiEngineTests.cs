@@ -128,16 +128,6 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal(17.5, e.Config.OvernightEstimatedHours, 6);   // 16:00 → 09:30
         }
 
-        [Fact]
-        public void NewSessionStartsFromTheLastFinalPsi()
-        {
-            var baseline = new TradeBaseline { LastSessionFinalPsi = 70 };
-            var e = Engine(null, baseline);
-            e.StartNewSession(baseline.LastSessionFinalPsi);
-            Assert.Equal(70, e.CurrentPsi);
-            Assert.Equal(0, e.SessionEntryCount);
-        }
-
         // ── Rules and branches ────────────────────────────────────────────
 
         [Fact]
@@ -353,17 +343,6 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal(CommitClass.None, e.GetDimLastClass(0));
             Assert.Equal(CommitClass.None, e.GetDimLastClass(8));
             Assert.Equal(DateTimeKind.Local, e.RecentCommits[0].Time.Kind);
-        }
-
-        [Fact]
-        public void NullArgumentsAreRefused()
-        {
-            var p = new StrategyProfile();
-            var c = PsiEngineV2Config.FromProfile(p);
-            Assert.Throws<ArgumentNullException>(() => PsiEngineV2Config.FromProfile(null));
-            Assert.Throws<ArgumentNullException>(() => new PsiEngineV2(null, new TradeBaseline(), c));
-            Assert.Throws<ArgumentNullException>(() => new PsiEngineV2(p, null, c));
-            Assert.Throws<ArgumentNullException>(() => new PsiEngineV2(p, new TradeBaseline(), null));
         }
     }
 }

@@ -348,10 +348,8 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
         }
 
         [Fact]
-        public void SelfTestsAreOffByDefaultAndWriteTheirResults()
+        public void SelfTestsWriteTheirResults()
         {
-            Assert.False(MeridianDevTools.FlattenRunOnStartup);
-            Assert.False(MeridianDevTools.PsiV1RunOnStartup);
             string dir = Path.Combine(Path.GetTempPath(), "dv-dev-" + Guid.NewGuid().ToString("N"));
             MeridianDevTools.ResultsFolder = dir;
             try

@@ -74,7 +74,6 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal(62.5, r.LastSessionFinalPsi);
             Assert.Equal(3, r.MuSize.N);
             Assert.Equal(120, r.MuLoss.Mean);
-            Assert.Equal(1, r.MuWin.N);
             Assert.Equal(300, r.MuHoldLossSec.Mean);
             Assert.Equal(new[] { 90.0 }, r.InterTradeGapSamples);
             Assert.Equal(1, r.TotalPositionPolls);
@@ -173,7 +172,7 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal((2, 1, -150.0, 1, 1), (h.TotalTrades, h.WinTrades, h.TotalPnl, h.AlertsFired, h.NakedPositionDetections));
             Assert.Equal((10.0, 10.0, 30.0), (h.TimeInCautionMin, h.TimeInWarningMin, h.TimeInCriticalMin));
 
-            var d = SessionDetailStore.LoadDetail(new DateTime(2026, 1, 14), Log);
+            var d = XmlDataFile.Load<SessionDetail>(SessionDetailStore.DetailPath(new DateTime(2026, 1, 14)), Log);
             Assert.Equal(30.0, d.Summary.TimeInCriticalMin);  // the later save replaced the mid-session one
             Assert.Equal(2, d.Trades.Count);
             Assert.Equal("MES 03-26", d.Trades[0].Instrument);
@@ -212,7 +211,7 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Entry(s, At(9, 50), 60);                           // older fill: counts from 10:00 on
             s.Flush(At(10, 20));
             s.Flush(At(10, 20));                               // a second flush adds nothing
-            Assert.Equal(TimeSpan.Zero, s.TimeInWarning);
+            Assert.Equal(0, s.ToHistoryEntry().TimeInWarningMin);
             Assert.Equal(TimeSpan.FromMinutes(20), s.TimeInCaution);
             Entry(s, At(10, 30), double.NaN);                  // a NaN reading is not kept
             Assert.Equal(2, s.PsiHistory.Count);
@@ -227,7 +226,6 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             SessionDetailStore.Save(s, Log);                   // Date MinValue
             Assert.Single(_log);
             Assert.False(Directory.Exists(Path.Combine(_dir, SessionDetailStore.FolderName)));
-            Assert.Null(SessionDetailStore.LoadDetail(new DateTime(2026, 1, 14), Log));
 
             SessionHistoryStore.SetDataDir(null);
             s.SetSessionDate(new DateTime(2026, 1, 14));
@@ -244,14 +242,14 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             JournalStore.Append(new JournalEntry { Kind = JournalKind.Mistake.ToStored(), Emotion = JournalEmotion.Angry,
                 Psi = 41.5, DominantDim = "D1 Revenge", Note = "chased\nagain", SessionDate = new DateTime(2026, 1, 14) }, Log);
             JournalStore.Append(new JournalEntry { Kind = "note", Note = "" }, Log);
-            var all = JournalStore.Load(Log);
+            var all = XmlDataFile.Load<List<JournalEntry>>(JournalStore.JournalPath, Log);
             Assert.Equal(2, all.Count);
             Assert.Equal(("mistake", JournalEmotion.Angry, 41.5, "D1 Revenge"), (all[0].Kind, all[0].Emotion, all[0].Psi, all[0].DominantDim));
             Assert.Equal("chased\nagain", all[0].Note);
 
             File.WriteAllText(JournalStore.JournalPath, "<broken");
             JournalStore.Append(new JournalEntry { Kind = "note" }, Log);   // set aside, new journal begun
-            Assert.Single(JournalStore.Load(Log));
+            Assert.Single(XmlDataFile.Load<List<JournalEntry>>(JournalStore.JournalPath, Log));
             Assert.Single(_log);
 
             SessionHistoryStore.SetDataDir(null);                // no folder: the write fails loudly
