@@ -470,10 +470,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     LogWarning("[Guard] Auto-flatten failed: " + flatEx.Message);
                 }
-                // Flatten is asynchronous, so positions may still show as open. Zeroing the count
-                // here lets a disconnect pause go straight to ExecuteDisconnectForPause instead of
-                // showing the countdown dialog.
-                openContracts = 0;
+                // Flatten is asynchronous, so positions may still show as open: the count is kept,
+                // and a disconnect pause with contracts still open shows the countdown dialog,
+                // which disconnects once they are flat.
             }
 
             if (isDisconnect)

@@ -306,14 +306,15 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Count open contracts across all subscribed accounts — snapshot under lock to avoid
             // InvalidOperationException from concurrent OrderUpdate / Bar event mutations.
             int openContracts = 0;
+            bool unread = false;
             List<Account> portSnapGuard;
             // Copies the list under the lock, then walks the copy, so a change to the subscribed
             // accounts on another thread cannot break this loop.
             lock (_accountsLock) { portSnapGuard = new List<Account>(_subscribedAccounts); }
             foreach (var acc in portSnapGuard)
             {
-                // An account whose positions can't be read adds nothing to the count; if every
-                // account fails, the count is 0 and the disconnect runs at once.
+                // An account whose positions can't be read adds nothing to the count, but it is
+                // not taken as flat: the card still opens.
                 try
                 {
                     foreach (Position pos in acc.Positions)
@@ -322,12 +323,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                             openContracts += pos.Quantity;
                     }
                 }
-                catch { }
+                catch { unread = true; }
             }
 
             // Flat already — nothing to manage: ApplyHoldTransitions disconnects straight away,
             // with no popup.
-            if (openContracts == 0)
+            if (openContracts == 0 && !unread)
                 return;
 
             // The grace window is fixed at 60 s; CountdownSeconds on the rule has no effect here.
@@ -468,6 +469,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 // Recount — the trader may have closed positions manually during the window.
                 int current = 0;
+                bool unreadNow = false;
                 // Recounts the accounts snapshot taken when the preflight opened, so an account
                 // subscribed after that is neither counted here nor flattened.
                 foreach (var acc in portSnapGuard)
@@ -480,12 +482,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 current += pos.Quantity;
                         }
                     }
-                    catch { }
+                    catch { unreadNow = true; }
                 }
 
                 // Positions went flat inside the window, so the disconnect runs at once instead of
-                // waiting out the clock.
-                if (current == 0)
+                // waiting out the clock. A recount that could not read an account is not flat.
+                if (current == 0 && !unreadNow)
                 {
                     timer.Stop();
                     fireDisconnect();

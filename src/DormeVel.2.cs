@@ -280,7 +280,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 lc.IsRemoved = true;
                 _retiringLifecycles[posKey] = lc;     // leg A retiring — stays alive for pending callback
                 RetireLifecycle(posKey, lc, "REMOVE (reversal leg A) [" + source + "]");
-                TryRecordTrade(lc);
                 var capturedRevLc = lc;
                 Task.Delay(500).ContinueWith(_ =>
                 {
@@ -296,6 +295,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // leg A in _retiringLifecycles and leg B in _lifecycles. Leg B takes its entry
                 // time from _positionEntryTimes when that key is present.
                 MintLifecycle(posKey, postDir, postQty, observed, "ADD (reversal leg B) [" + source + "]");
+                // Leg A is recorded once leg B holds the posKey, so the record's clean-up keeps
+                // the entry time, direction and price that leg B goes on with.
+                TryRecordTrade(lc);
             }
             else
             {

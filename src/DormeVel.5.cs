@@ -239,9 +239,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // active stay silent.
                     _slippedSealGate.Set();
                     int units = Math.Abs(reduceBy);
-                    string baselineText = baseline <= 0
+                    int held = Math.Abs(baseline);
+                    string baselineText = held == 0
                         ? "flat"
-                        : baseline.ToString() + (baseline == 1 ? " contract" : " contracts");
+                        : held.ToString() + (held == 1 ? " contract" : " contracts");
                     string slipMsg = "A trade slipped in during your pause — trimming "
                         + units.ToString() + (units == 1 ? " contract" : " contracts")
                         + " back to " + baselineText + ".";
@@ -589,6 +590,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 ruleName, flattenNow, disconnectNow, DescribeHolds(CurrentHolds())));
             // Open count up-front so the immediate-disconnect path can skip the flatten phase.
             int totalOpenQty = 0;
+            bool unread = false;
             List<Account> activeAccounts;
             lock (_accountsLock)
             {
@@ -606,12 +608,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                             totalOpenQty += pos.Quantity;
                     }
                 }
-                catch { /* skip this account on enumeration error */ }
+                catch { unread = true; /* counts nothing, but the accounts are not taken as flat */ }
             }
 
             // The disconnect runs only from the confirmed-flat callback. If the flatten cannot be
             // confirmed, the broker stays connected under the open position.
-            if (flattenNow && totalOpenQty > 0)
+            if (flattenNow && (totalOpenQty > 0 || unread))
             {
                 RefreshPauseBanner();
                 RunFlattenWithVerify(activeAccounts, "auto-flatten on Guard lock: " + ruleName,
@@ -624,7 +626,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             else if (disconnectNow)
             {
                 // With nothing open, the disconnect runs at once without a flatten phase.
-                if (totalOpenQty == 0)
+                if (totalOpenQty == 0 && !unread)
                 {
                     ExecuteDisconnectForPause(rule, discHold);
                 }
@@ -713,6 +715,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Func<int> open = () =>
             {
                 int n = 0;
+                bool unread = false;
                 foreach (Account a in accts)
                 {
                     try
@@ -723,9 +726,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 n += pos.Quantity;
                         }
                     }
-                    catch { }
+                    catch { unread = true; }
                 }
-                return n;
+                // An account that could not be read is not confirmed flat.
+                return unread ? Math.Max(n, 1) : n;
             };
             // The count is kept in an array so the lambda's decrement persists across verifier
             // retries.

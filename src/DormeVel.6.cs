@@ -216,6 +216,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 			// ── Countdown timer — drives both the banner and AUTO-DISCONNECT ──
 			win.Show();
 			var disconnectTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+			// However the card closes, its countdown ends with it.
+			win.Closed += (_, __) => disconnectTimer.Stop();
 			disconnectTimer.Tick += (_, __) =>
 			{
 				if (disconnectFired) { disconnectTimer.Stop(); return; }
@@ -230,15 +232,16 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 				// Position cleared? Disconnect now, no need to wait out the countdown.
 				int openNow = 0;
+				bool unreadNow = false;
 				// The count uses the accounts snapshot taken when the card was built and sums
 				// quantities across directions, so long 2 plus short 1 gives 3. If reading an
 				// account throws, only what was counted before the throw is kept.
 				foreach (var a in acctSnap)
 					try { foreach (var p in a.Positions) if (p != null && p.MarketPosition != Cbi.MarketPosition.Flat) openNow += p.Quantity; }
-					catch { }
-				// A count of zero disconnects at once, including when every account's positions
-				// failed to read.
-				if (openNow == 0)
+					catch { unreadNow = true; }
+				// A count of zero disconnects at once, unless an account's positions failed to
+				// read.
+				if (openNow == 0 && !unreadNow)
 				{
 					disconnectTimer.Stop();
 					fireDisconnect();

@@ -372,7 +372,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // or "(none)" when there are none.
                     line.Conditions = conditions.Count > 0 ? "[" + logic + "] " + string.Join("; ", conditions) : "(none)";
                     // DateTime.MinValue marks a rule that has not triggered.
-                    line.LastTriggeredThisSession = rule.LastTriggeredUtc != DateTime.MinValue && rule.LastTriggeredUtc.Date == DateTime.Today;
+                    line.LastTriggeredThisSession = rule.LastTriggeredUtc != DateTime.MinValue && rule.LastTriggeredUtc.ToLocalTime().Date == DateTime.Today;
                     ruleLines.Add(line);
                 }
                 snapshot.GuardRules = ruleLines.ToArray();

@@ -322,16 +322,16 @@ namespace NinjaTrader.NinjaScript.AddOns
                     || (prevDir == MarketPosition.Short && fill.MarketPosition == MarketPosition.Long));
 
                 // A retiring book closing while the current book runs the other way is a reversal:
-                // only the retiring book's quantity is the exit.
+                // only the retiring book's still-open quantity is the exit.
                 var reversal = false;
                 double exitQty = fill.Quantity;
                 // A reversal is a retiring book closing while the current book runs the other way.
-                // Only the retiring book's quantity counts as the exit. For example, with 2 long
-                // retiring and a 5-lot sell, exitQty is 2.
+                // Only the retiring book's still-open quantity counts as the exit. For example, with
+                // 2 long retiring and a 5-lot sell, exitQty is 2.
                 if (isExit && retiring != null && current != null && current.Direction != retiring.Direction)
                 {
                     reversal = true;
-                    exitQty = retiring.QtyAtLastScaleIn;
+                    exitQty = retiring.QtyAtLastScaleIn - retiring.PostLastScaleInCloseQty;
                 }
 
                 double holdSeconds = 0;
@@ -466,6 +466,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                         isEntireLifecycleClose = true;
                     }
                 }
+                // A partial exit leaves only the rest of the position tracked.
+                if (isExit && !isEntireLifecycleClose && !reconciledFlat
+                    && _positionQuantities.TryGetValue(posKey, out double heldQty))
+                    _positionQuantities[posKey] = Math.Max(0, heldQty - exitQty);
 
                 // Inter-trade gap: from the previous round trip's close to this round trip's first entry.
                 if (feedPsi && isExit && isEntireLifecycleClose && !_baselineRecordingSuspended
@@ -523,7 +527,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     var et = fill.Time.TimeOfDay;
                     // The comparisons are strict, so a fill exactly at SessionStart or SessionEnd
                     // counts as inside the window.
-                    if (et < _profile.SessionStart || et > _profile.SessionEnd)
+                    if (_profile != null && (et < _profile.SessionStart || et > _profile.SessionEnd))
                         _baseline.SessionWindowViolCount++;
                 }
 
@@ -563,12 +567,13 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     // This overwrites the ProcessExecution result, so the HUD and session row show
                     // PSI after the lifecycle add.
+                    double psiBeforeAdd = psiAfter;
                     psiAfter = _engine.OnLifecycleAdd(fill.Time);
                     if (CallbackRecorder.Enabled)
                         CallbackRecorder.EngineEntry(
                             isMainThread: _clock.IsOnMainThread, mode: _clock.Mode.ToString(),
                             now: NinjaTrader.Core.Globals.Now, fillTime: fill.Time,
-                            instrument: posKey, psiBefore: psiAfter);
+                            instrument: posKey, psiBefore: psiBeforeAdd);
                 }
 
                 if (ingest.LegOpened) _legCountsByPosKey[posKey] = ingest.LegIsAnchor;

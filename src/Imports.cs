@@ -30,9 +30,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             int colon = s.LastIndexOf(':');
             if (colon >= 0) s = s.Substring(colon + 1);
             int dot = s.IndexOf('.');
-            // This returns before month-code stripping, so "MESM6.PRACTICE" gives "MESM6", not
-            // "MES".
-            if (dot > 0) return s.Substring(0, dot).ToUpperInvariant();
+            // The suffix goes before month-code stripping, so "MESM6.PRACTICE" gives "MES".
+            if (dot > 0) s = s.Substring(0, dot);
             var m = MonthCode.Match(s);
             if (m.Success && m.Groups[1].Value.Length >= 1) return m.Groups[1].Value.ToUpperInvariant();
             return s.ToUpperInvariant();

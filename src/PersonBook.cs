@@ -857,10 +857,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             // MUST drain, or a fill is written twice.
             lock (_sync)
             {
-                // Broker-flat events are left out of this batch and are still cleared from the
-                // queue.
+                // Broker-flat events are left out of this batch and stay queued for DrainJournal.
                 List<FillFact> batch = _pendingJournal.Where(e => e.Fill != null).Select(e => e.Fill).ToList();
-                _pendingJournal.Clear();
+                _pendingJournal.RemoveAll(e => e.Fill != null);
                 return batch;
             }
         }

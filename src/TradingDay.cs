@@ -131,7 +131,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // A hold already past its end shows "00:00" rather than a negative countdown.
             if (left < TimeSpan.Zero) left = TimeSpan.Zero;
             return left.TotalHours >= 1
-                ? string.Format("{0:h\\:mm\\:ss}", left)
+                ? string.Format("{0}:{1:mm\\:ss}", (int)left.TotalHours, left)
                 : string.Format("{0:mm\\:ss}", left);
         }
 

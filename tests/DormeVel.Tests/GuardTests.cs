@@ -267,6 +267,20 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
         }
 
         [Fact]
+        public void DrainingTheFillsLeavesABrokerFlatQueuedForTheJournal()
+        {
+            var book = new PersonBook();
+            book.Ingest(new FillFact
+            {
+                Account = "A", FillId = "f1", Contract = GuardTestWorld.Contract, Root = "MNQ", Side = +1, Qty = 1,
+                Price = 100, PointValue = 1.0, OrderId = "o1", OrderName = "", At = Jan14, BrokerTimeUtc = Jan14
+            });
+            book.CloseLegByBrokerTruth("A", GuardTestWorld.Contract, null, Jan14.AddMinutes(1));
+            Assert.Single(book.PendingJournalLines());
+            Assert.Single(book.DrainJournal());              // the flat, still to be written
+        }
+
+        [Fact]
         public void UnreadableFilesAreSetAsideAndTheGuardStartsClean()
         {
             var w = World("bad");

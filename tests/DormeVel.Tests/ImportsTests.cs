@@ -12,7 +12,7 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
             Assert.Equal("MES", InstrumentRoot.Of("mes.PRACTICE"));
             Assert.Equal("NQ", InstrumentRoot.Of("CME:NQ 12-26"));
             Assert.Equal("MES", InstrumentRoot.Of("MESM26"));
-            Assert.Equal("MESM6", InstrumentRoot.Of("MESM6.PRACTICE"));
+            Assert.Equal("MES", InstrumentRoot.Of("MESM6.PRACTICE"));
             Assert.Equal("", InstrumentRoot.Of(null));
         }
 
