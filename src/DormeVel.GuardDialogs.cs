@@ -26,7 +26,7 @@ namespace NinjaTrader.NinjaScript.AddOns
     {
         // ==================== GUARD DIALOG HELPERS ====================
 
-        // The card shell and its buttons are DormeVel.6.cs's BuildGuardCard and BuildGuardButton.
+        // The card shell and its buttons are DormeVel.GuardCards.cs's BuildGuardCard and BuildGuardButton.
 
         // One card for the rules a step asks to acknowledge. Acknowledging ends their acknowledge
         // block through the runtime; while the block holds, EnsureAcknowledgeDialog opens the card
@@ -292,7 +292,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Emergency Disconnect pre-flight for a fired Disconnect rule: if the trader has open
         // positions the Guard should NOT just tear down the live session. Give them a countdown
         // with a FLATTEN ALL escape hatch. ExecuteDisconnectForPause fires once positions are flat
-        // or Flatten All is used; if the clock runs out while positions remain open, DormeVel.6.cs's
+        // or Flatten All is used; if the clock runs out while positions remain open, DormeVel.GuardCards.cs's
         // pre-flight asks once more instead. ApplyHoldTransitions, which ExecuteGuardStep runs
         // right after this card, disconnects by itself when nothing is open or when the rule
         // flattens first, so this card stands aside then and the broker is disconnected once.
@@ -448,7 +448,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 fireDisconnect();
             };
 
-            // Only changes the button's look; the countdown keeps running and DormeVel.6.cs's
+            // Only changes the button's look; the countdown keeps running and DormeVel.GuardCards.cs's
             // pre-flight still follows if positions stay open.
             manualBtn.Click += (_, __) =>
             {
@@ -501,7 +501,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 posWarning.Text   = $"You have {current} open contract{(current == 1 ? "" : "s")}. Guard will disconnect in:";
 
                 // When the 60 s run out with contracts still open, this card closes and the
-                // pre-flight of DormeVel.6.cs decides, so nothing here disconnects with an open
+                // pre-flight of DormeVel.GuardCards.cs decides, so nothing here disconnects with an open
                 // position.
                 if (remaining <= 0)
                 {
