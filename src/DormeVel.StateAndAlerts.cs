@@ -72,7 +72,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private static readonly TimeSpan IntegrityRepairGrace = TimeSpan.FromSeconds(1.0);
 		private static readonly TimeSpan BrokerFlatGrace = TimeSpan.FromSeconds(5.0);
 
-		private WallClockGate _partialCloseGate = new WallClockGate(5.0);
+		private WallClockGate _partialCloseGate = new WallClockGate(PartialCloseGraceSec);
 
 
 		// ── State ─────────────────────────────────────────────────────────────
@@ -124,7 +124,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		// ── Detector state ────────────────────────────────────────────────────
 		private DateTime _lastSessionDate = DateTime.MinValue;
-		private WallClockGate _desyncRepairGate = new WallClockGate(60.0);
+		private WallClockGate _desyncRepairGate = new WallClockGate(DesyncGraceSec);
 
 		/// Master off switch. false = the whole monitor idles: timers stopped.
 		private volatile bool _monitoringEnabled = true;

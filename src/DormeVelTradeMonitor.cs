@@ -98,10 +98,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 // ---- G1: account classification (the fill's ACCOUNT decides) ----
                 var bootstrap = e.IsSod || account == null || fill.Order == null || !IsPostBootstrap(account)
-                    || (mode != TradingMode.Playback && _clock.IsPlaybackRewind(e.Time, 2.0));
+                    || (mode != TradingMode.Playback && _clock.IsPlaybackRewind(e.Time, PlaybackRewindToleranceMinutes));
                 // In Playback a rewind resets replay runtime. In other modes the same rewind test
                 // only marks the fill as bootstrap.
-                if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(e.Time, 2.0)) ResetReplayRuntime("replay rewind");
+                if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(e.Time, PlaybackRewindToleranceMinutes)) ResetReplayRuntime("replay rewind");
 
                 // ---- G1: Guard engine ----
                 var gruntime = RuntimeFor(mode);
@@ -177,11 +177,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 // This gate is cleared on every fill that gets this far.
                 _desyncRepairGate.Clear();
-                if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(fill.Time, 2.0))
+                if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(fill.Time, PlaybackRewindToleranceMinutes))
                     NinjaScript.Log("[TradeMonitor] Playback rewind detected (fill " + fill.Time.ToString("HH:mm:ss") + " < last " + _clock.LastFillPlatformTime.ToString("HH:mm:ss") + ") — resetting session state.", LogLevel.Warning);
 
                 // P5: playback rewind → clean slate.
-                if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(fill.Time, 2.0))
+                if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(fill.Time, PlaybackRewindToleranceMinutes))
                 {
                     // rewind is a review action: carried positions/state are meaningless vs the scrub point.
                     _positionDirections.Clear(); _positionEntryPrices.Clear(); _positionEntryTimes.Clear();
@@ -205,7 +205,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     _currentSession = new SessionData { Date = DateTime.MinValue, PrevFinalPsi = _rewindPsi };
                     _dailyLossBreachFired = false;
                 }
-                else if (_clock.IsPlaybackRewind(fill.Time, 2.0))
+                else if (_clock.IsPlaybackRewind(fill.Time, PlaybackRewindToleranceMinutes))
                 {
                     _lastHistoricalReplayUtc = DateTime.UtcNow;
                 }
