@@ -83,7 +83,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     return;
                 }
 
-                // Section (P) Anti-Bug Reinforcement — runtime invariant
+                // Runtime invariant
                 // guard. Runs after all legitimate transitions complete.
                 IntegritySnapshot snap = BuildIntegritySnapshot();
                 List<IntegrityViolation> violations = IntegrityCheck.Run(snap);
@@ -109,7 +109,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 DateTime now = DateTime.UtcNow;
 
-                // Fix #35: stale dict entries that no longer violate any
+                // Stale dict entries that no longer violate any
                 // invariant must be forgotten, otherwise a violation that
                 // repairs and reappears hours later would inherit the old
                 // first-seen timestamp.
@@ -119,10 +119,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Always log every violation (diagnostic value preserved).
                 foreach (IntegrityViolation v in violations)
                 {
-                    int codeIntKey = (int)v.Code;   // Bug #46: avoid ToString() on enum per violation per tick
+                    int codeIntKey = (int)v.Code;   // avoid ToString() on enum per violation per tick
                     // Key is the numeric code joined to posKey, e.g. code 5 with posKey "A::ES"
                     // gives "5|A::ES".
-                    string key = codeIntKey + "|" + v.PosKey; // Fix #18 + #34 invariant key
+                    string key = codeIntKey + "|" + v.PosKey; // invariant key
                     // Info entries are added here before the skip below, so pruning never removes
                     // them, but they never enter the first-seen map.
                     currentViolationKeys.Add(key);
@@ -133,7 +133,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         : v.Severity == IntegritySeverity.Warning ? LogLevel.Warning
                         : LogLevel.Information);
 
-                    // Bug #30: Info-severity entries are DETECTIONS, not bugs.
+                    // Info-severity entries are DETECTIONS, not bugs.
                     // They still appear in the [INTEGRITY VIOLATION] log above.
                     if (v.Severity == IntegritySeverity.Info) continue;
 
@@ -182,7 +182,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     }
                 }
 
-                // Fix #35: prune stale keys (those that have stopped violating).
+                // Prune stale keys (those that have stopped violating).
                 // We snapshot the key array first.
                 foreach (string key in _integrityFirstSeen.Keys.ToArray())
                 {
@@ -345,7 +345,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // Either removal marks the repair as applied.
                     changed |= _positionQuantities.TryRemove(posKey, out _);
                     changed |= _positionDirections.TryRemove(posKey, out _);
-                    // Fix #33: symmetric cleanup of entry price + min PnL watermark
+                    // Symmetric cleanup of entry price + min PnL watermark
                     // so oscillation between N cycles doesn't re-emit T7 forever.
                     _positionEntryTimes.TryRemove(posKey, out _);
                     _positionEntryPrices.TryRemove(posKey, out _);
@@ -532,7 +532,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return changed;
         }
 
-        // ── Session 9c: naked-position watchdog ──────────────────────────
+        // ── Naked-position watchdog ──────────────────────────
         // Raises the no-stop alert once per gate episode: counts it on the
         // session, speaks a warning, and shows a red toast.
         private void FireNakedPositionAlert()

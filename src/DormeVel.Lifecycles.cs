@@ -146,7 +146,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             _positionEntryTimes.Clear();
             _positionEntryPrices.Clear();
             _positionMinPnl.Clear();
-            // M2: retire in-flight lifecycles without recording the trade.
+            // Retire in-flight lifecycles without recording the trade.
             // These are cross-domain transitions — PnL from the prior domain is
             // no longer valid.
             int retiredCount = _lifecycles.Count + _retiringLifecycles.Count;
@@ -208,7 +208,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ==============================================================================
-        // M2 — Position Lifecycle Event Handlers
+        // Position Lifecycle Event Handlers
         // ==============================================================================
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             ReconcileLifecycleEdgeAtomic(posKey, account, e.MarketPosition, e.Quantity, "PositionUpdate");
         }
 
-        // ── M6: Atomic lifecycle reconciliation ─────────────────────────────────
+        // ── Atomic lifecycle reconciliation ─────────────────────────────────
         // Ingress-agnostic by design: the caller supplies the post-event direction
         // and quantity, and this method drives ADD / REMOVE / Reversal / UPDATE.
         private void ReconcileLifecycleEdgeAtomic(
@@ -324,7 +324,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         // ==============================================================================
         //
-        // M2 — Lifecycle mint / retire / try-record helpers
+        // Lifecycle mint / retire / try-record helpers
         //
         // ==============================================================================
 
@@ -367,7 +367,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 QtyAtLastScaleIn       = (int)qty,
                 PostLastScaleInCloseQty = 0,
                 MintedAt       = DateTime.UtcNow,
-                // D8 — latch this posKey's leg-inclusion decision. Read once at mint.
+                // Latch this posKey's leg-inclusion decision. Read once at mint.
                 Counts         = !_legCountsByPosKey.TryGetValue(posKey, out bool legCounts) || legCounts,
             };
             _lifecycles[posKey] = lc;
@@ -428,7 +428,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     return;
                 }
 
-                // D8 — Representative-leg gate. Only the representative leg counts
+                // Representative-leg gate. Only the representative leg counts
                 // toward this session's PSI/stats.
                 if (!lc.Counts)
                 {
@@ -506,7 +506,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     catch (TaskCanceledException) { }
                 }
 
-                // M2: clean up parallel tracking dictionaries unless a new lifecycle
+                // Clean up parallel tracking dictionaries unless a new lifecycle
                 // already occupies this posKey.
                 if (!_lifecycles.ContainsKey(capturedPosKey))
                 {
@@ -597,7 +597,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         // ====================================================================
-        // M3: Account.PositionUpdate event handler.
+        // Account.PositionUpdate event handler.
         // ====================================================================
 
         /// <summary>
@@ -816,8 +816,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         /// <summary>
-        /// M3 instrumentation helper — emits one "[Lifecycle][M3] parity" line per
-        /// admin tick. Compares the M2 lifecycle repository against the
+        /// Instrumentation helper — emits one "[Lifecycle][M3] parity" line per
+        /// admin tick. Compares the lifecycle repository against the
         /// _positionDirections shadow and logs a warning with the differing keys
         /// when they do not match.
         /// </summary>

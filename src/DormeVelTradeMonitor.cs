@@ -42,7 +42,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 var posKey = PositionKey(standardAccountName, instrument);
                 var mode = TradingClock.InferMode(account);
 
-                // P3 context probes — identity facts ride on the event, never stop it.
+                // Context probes — identity facts ride on the event, never stop it.
                 if (CallbackRecorder.Enabled)
                 {
                     var dbgPrePos = _positionDirections.TryGetValue(posKey, out var dbgPreDir) ? dbgPreDir.ToString() : "none";
@@ -84,7 +84,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         _profile?.AccountType ?? "unspecified");
                 }
 
-                // R5: when the licensee deselects "copied" (copier-delivered) strategy scope, drop fills NT8
+                // When the licensee deselects "copied" (copier-delivered) strategy scope, drop fills NT8
                 // attributed to an automated entry signal. Filter-only: never halts/flattens.
                 if (_profile?.ExcludeStrategyOrders == true
                     && !string.IsNullOrEmpty(fill.Order?.FromEntrySignal))
@@ -96,14 +96,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                     return;
                 }
 
-                // ---- G1: account classification (the fill's ACCOUNT decides) ----
+                // ---- Account classification (the fill's ACCOUNT decides) ----
                 var bootstrap = e.IsSod || account == null || fill.Order == null || !IsPostBootstrap(account)
                     || (mode != TradingMode.Playback && _clock.IsPlaybackRewind(e.Time, PlaybackRewindToleranceMinutes));
                 // In Playback a rewind resets replay runtime. In other modes the same rewind test
                 // only marks the fill as bootstrap.
                 if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(e.Time, PlaybackRewindToleranceMinutes)) ResetReplayRuntime("replay rewind");
 
-                // ---- G1: Guard engine ----
+                // ---- Guard engine ----
                 var gruntime = RuntimeFor(mode);
                 IngestResult ingest;
                 if (gruntime == null)
@@ -133,7 +133,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // this returns.
                 if (!_monitoringEnabled) return;
 
-                // G3: the leg is open but the flatten we sent never landed within the seal window.
+                // The leg is open but the flatten we sent never landed within the seal window.
                 // Flatten it now; otherwise close any excess opened against today's direction.
                 if (ingest.SealLeg && ingest.LegIsAnchor && _licenseManager.HasGuard)
                     SealSlippedLeg(fill, posKey);
@@ -180,7 +180,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(fill.Time, PlaybackRewindToleranceMinutes))
                     NinjaScript.Log("[TradeMonitor] Playback rewind detected (fill " + fill.Time.ToString("HH:mm:ss") + " < last " + _clock.LastFillPlatformTime.ToString("HH:mm:ss") + ") — resetting session state.", LogLevel.Warning);
 
-                // P5: playback rewind → clean slate.
+                // Playback rewind → clean slate.
                 if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(fill.Time, PlaybackRewindToleranceMinutes))
                 {
                     // rewind is a review action: carried positions/state are meaningless vs the scrub point.
@@ -594,12 +594,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                     _engine.ScoreD1, _engine.ScoreD2, _engine.ScoreD3, _engine.ScoreD4,
                     _engine.ScoreD5, _engine.ScoreD6, _engine.ScoreD7, fill.Account?.Name);
 
-                    // G2: a LIVE ENTRY anchor leg whose protective exit may not have landed.
+                    // A LIVE ENTRY anchor leg whose protective exit may not have landed.
                     if (ingest.LegIsAnchor && ingest.DirectionTrimQty == 0)
                         MaybeSealSlippedEntry(fill, posKey);
                 }
 
-                // G7: baseline ratchet on an exit fill; size cap on an anchor leg.
+                // Baseline ratchet on an exit fill; size cap on an anchor leg.
                 if (isExit) MaybeRatchetBaseline(posKey, fill.Order, fill.Account, fill.Instrument);
                 // The size cap applies to every anchor leg, whether or not the fill feeds PSI.
                 if (ingest.LegIsAnchor) MaybeEnforceSizeCap(fill, posKey);
