@@ -307,11 +307,11 @@ namespace NinjaTrader.NinjaScript.AddOns
             // InvalidOperationException from concurrent OrderUpdate / Bar event mutations.
             int openContracts = 0;
             bool unread = false;
-            List<Account> portSnapGuard;
+            List<Account> accountsSnapshot;
             // Copies the list under the lock, then walks the copy, so a change to the subscribed
             // accounts on another thread cannot break this loop.
-            lock (_accountsLock) { portSnapGuard = new List<Account>(_subscribedAccounts); }
-            foreach (var acc in portSnapGuard)
+            lock (_accountsLock) { accountsSnapshot = new List<Account>(_subscribedAccounts); }
+            foreach (var acc in accountsSnapshot)
             {
                 // An account whose positions can't be read adds nothing to the count, but it is
                 // not taken as flat: the card still opens.
@@ -425,7 +425,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 try
                 {
-                    foreach (var acc in portSnapGuard)
+                    foreach (var acc in accountsSnapshot)
                     {
                         var instruments = new List<Instrument>();
                         // A failure while reading one account's positions skips only that account,
@@ -472,7 +472,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 bool unreadNow = false;
                 // Recounts the accounts snapshot taken when the preflight opened, so an account
                 // subscribed after that is neither counted here nor flattened.
-                foreach (var acc in portSnapGuard)
+                foreach (var acc in accountsSnapshot)
                 {
                     try
                     {
@@ -509,7 +509,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     win.Close();
                     // Passes the latest recount rather than the opening count, so the confirmation
                     // shows what is open now.
-                    ShowTradingPauseDisconnectPreflight(rule, liveHold(), portSnapGuard, current);
+                    ShowTradingPauseDisconnectPreflight(rule, liveHold(), accountsSnapshot, current);
                 }
             };
             timer.Start();

@@ -46,7 +46,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Release the in-flight key only when this close took it. Otherwise the key belongs to
             // another running reduce. It must be released before the size-cap call below, which
             // takes the same key and returns early while it is held.
-            if (c.HoldsKey) { byte _r; _reduceInFlight.TryRemove(posKey, out _r); }
+            if (c.HoldsKey) { _reduceInFlight.TryRemove(posKey, out _); }
             int done = c.Run.FilledTotal, owed = c.Run.Owed;
             LogWarning(String.Format(
                 "[Guard] Direction close {0} on {1}: closed {2} of {3}; our closes still working {4}.",
@@ -112,9 +112,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (_guardCancelLogged.TryAdd(id ?? System.Guid.NewGuid().ToString("N"), 0))
                 {
                     // If the rule id is not found, the raw id is shown.
-                    string rname = string.IsNullOrEmpty(v.RuleId) ? "" : " (" + (RuleById(v.RuleId) == null ? v.RuleId : RuleById(v.RuleId).Name) + ")";
+                    string ruleSuffix = string.IsNullOrEmpty(v.RuleId) ? "" : " (" + (RuleById(v.RuleId) == null ? v.RuleId : RuleById(v.RuleId).Name) + ")";
                     LogWarning(string.Format("[Guard] Cancelled new entry order {0} — {1} {2} {3} {4} on {5} — {6}{7}",
-                        order.Name, order.OrderAction, order.Quantity, order.OrderType, order.Instrument.FullName, acct.Name, v.Reason ?? "blocked", rname));
+                        order.Name, order.OrderAction, order.Quantity, order.OrderType, order.Instrument.FullName, acct.Name, v.Reason ?? "blocked", ruleSuffix));
                 }
                 return v.Reason ?? "blocked";
             }
@@ -338,7 +338,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // dropped here, or it would block every later reduce on this position.
                 if (_uiDispatcher.HasShutdownStarted || _uiDispatcher.HasShutdownFinished)
                 {
-                    byte odDrop; _reduceInFlight.TryRemove(posKey, out odDrop);
+                    _reduceInFlight.TryRemove(posKey, out _);
                     return;
                 }
                 try
@@ -349,7 +349,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 catch
                 {
-                    byte odDrop; _reduceInFlight.TryRemove(posKey, out odDrop); // never leak on dispatcher failure
+                    _reduceInFlight.TryRemove(posKey, out _); // never leak on dispatcher failure
                 }
                 return;
             }
@@ -463,7 +463,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // The gate is released on every terminal state, before the alert, so a later
                     // fill can start a new reduce.
                     timer.Stop();
-                    { byte _gOff; _reduceInFlight.TryRemove(posKey, out _gOff); }
+                    { _reduceInFlight.TryRemove(posKey, out _); }
                     if (st == FlattenStatus.ConfirmedFlat)
                     {
                         LogWarning("[Guard] ReduceWithVerify CONFIRMED at baseline after " + v.Attempts.ToString() + " attempt(s).");
@@ -481,7 +481,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 return;
             }
             catch (Exception ex) { LogMonitorException("RunReduceWithVerify", ex); }
-            finally { if (!armed) { byte od; _reduceInFlight.TryRemove(posKey, out od); } } // never leak the in-flight gate past a non-arming exit
+            finally { if (!armed) { _reduceInFlight.TryRemove(posKey, out _); } } // never leak the in-flight gate past a non-arming exit
         }
 
         // Ratchet the pause-start baseline on every position-changing fill. Skipped while a
@@ -648,10 +648,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             DateTime pauseEnd;
             if (discHold == null)
             {
-                DateTime _pauseNowUtc = DateTime.UtcNow;
+                DateTime pauseStartUtc = DateTime.UtcNow;
                 // Without a hold, the end is now plus the rule's pause length, at least 1 minute,
                 // or 15 when there is no rule.
-                pauseEnd = _pauseNowUtc.AddMinutes(Math.Max(1, rule == null ? 15 : rule.EffectivePauseDurationMinutes));
+                pauseEnd = pauseStartUtc.AddMinutes(Math.Max(1, rule == null ? 15 : rule.EffectivePauseDurationMinutes));
             }
             else
             {
@@ -661,22 +661,22 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Snapshot live connections BEFORE disconnecting, so a timed pause can reopen the
             // connections it dropped (incl. the Playback / Sim connection a replay runs on).
             DateTime nowUtc = DateTime.UtcNow;
-            bool _pauseReconnects = DisconnectEnd.Reconnects(HoldsAt(nowUtc), nowUtc);
+            bool pauseReconnects = DisconnectEnd.Reconnects(HoldsAt(nowUtc), nowUtc);
             // The hold's flag wins. With no hold and no rule, reconnecting is blocked.
             bool blockReconnect = discHold != null ? discHold.BlockReconnect : (rule == null || rule.BlockReconnectDuringPause);
             try
             {
                 _pausedConnections = new List<ConnectOptions>();
                 // OnDisconnectLockEnded reads this to decide whether to reconnect the saved list.
-                _pausedWasTimed = _pauseReconnects;
+                _pausedWasTimed = pauseReconnects;
                 foreach (Connection conn in Connection.Connections)
                 {
                     try
                     {
                         // Only online / connecting connections are worth saving - reconnecting a
                         // never-connected profile would pop login prompts.
-                        ConnectionStatus __cs = conn.Status;
-                        if (__cs == ConnectionStatus.Connected || __cs == ConnectionStatus.Connecting)
+                        ConnectionStatus status = conn.Status;
+                        if (status == ConnectionStatus.Connected || status == ConnectionStatus.Connecting)
                             _pausedConnections.Add(conn.Options);
                     }
                     catch { }
@@ -733,13 +733,13 @@ namespace NinjaTrader.NinjaScript.AddOns
             };
             // The count is kept in an array so the lambda's decrement persists across verifier
             // retries.
-            int[] _skipCtr = new int[] { Math.Max(0, skipFlattens) };
+            int[] skipsLeft = new int[] { Math.Max(0, skipFlattens) };
             Action doFlatten = () =>
             {
-                if (_skipCtr[0] > 0)
+                if (skipsLeft[0] > 0)
                 {
-                    _skipCtr[0]--;
-                    LogWarning("[Guard][TEST] Fault injection — skipping a real flatten (" + _skipCtr[0].ToString() + " more to skip).");
+                    skipsLeft[0]--;
+                    LogWarning("[Guard][TEST] Fault injection — skipping a real flatten (" + skipsLeft[0].ToString() + " more to skip).");
                     return;
                 }
                 foreach (Account a in accts)

@@ -499,7 +499,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 case IntegrityRepairKind.SetOriginObservedAndRetry:
                     // T22/T23. Set the OriginObserved flag on the active and/or
                     // retiring lifecycle, then retry TryRecordTrade on the retiring one.
-                    bool orst = false;
+                    bool flagSet = false;
                     if (_lifecycles.TryGetValue(posKey, out PositionLifecycle activeL)
                         && activeL != null
                         && !activeL.OriginObserved)
@@ -508,7 +508,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         NinjaScript.Log(string.Format(
                             "[INTEGRITY-C2a] Set OriginObserved=true on active lifecycle posKey={0} life={1:N}",
                             posKey, activeL.LifecycleId), LogLevel.Warning);
-                        orst = true;
+                        flagSet = true;
                     }
                     if (_retiringLifecycles.TryGetValue(posKey, out PositionLifecycle retL)
                         && retL != null
@@ -520,10 +520,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                             "[INTEGRITY-C2b] Set OriginObserved=true on retiring lifecycle posKey={0} life={1:N}; retrying TryRecordTrade.",
                             posKey, retL.LifecycleId), LogLevel.Warning);
                         TryRecordTrade(retL);
-                        orst = true;
+                        flagSet = true;
                     }
                     // True if either lifecycle had its flag set.
-                    return orst;
+                    return flagSet;
 
                 default:
                     // Unknown repair kinds are never applied.

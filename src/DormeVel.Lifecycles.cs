@@ -694,9 +694,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 // Build the position snapshot list and hand it to the engine, which
                 // returns the PSI and whether any position is naked.
-                DateTime startDt = pollIsReplay ? _clock.FillAlignedTime : PsiNow;
-                var snapshots = BuildPositionSnapshots(startDt);
-                double tick1Psi = _engine.PollPositions(snapshots, startDt, out bool hasNakedPosition);
+                DateTime pollTime = pollIsReplay ? _clock.FillAlignedTime : PsiNow;
+                var snapshots = BuildPositionSnapshots(pollTime);
+                double polledPsi = _engine.PollPositions(snapshots, pollTime, out bool hasNakedPosition);
 
                 // ── Max daily loss forced breach — gated by profile.MaxDailyLossUsd > 0 ──
                 if (_profile != null && _profile.MaxDailyLossUsd > 0.0)
@@ -708,10 +708,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                     if (!_dailyLossBreachFired && sessionNet <= -_profile.MaxDailyLossUsd)
                     {
                         _dailyLossBreachFired = true;
-                        _engine.MarkMaxDailyLossBreach(startDt);
+                        _engine.MarkMaxDailyLossBreach(pollTime);
                         // The engine's PSI after marking the breach replaces the poll result for
                         // the recorder and HUD.
-                        tick1Psi = _engine.CurrentPsi;   // overwrite with forced breach value
+                        polledPsi = _engine.CurrentPsi;   // overwrite with forced breach value
                     }
                     else if (_dailyLossBreachFired && sessionNet > -_profile.MaxDailyLossUsd)
                     {
@@ -731,8 +731,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                         _clock.IsOnMainThread,
                         _clock.Mode.ToString(),
                         NinjaTrader.Core.Globals.Now,
-                        startDt,
-                        tick1Psi,
+                        pollTime,
+                        polledPsi,
                         hasNakedPosition,
                         snapshots,
                         ev);
@@ -752,11 +752,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (hasNakedPosition)
                 {
                     if (_nakedSinceTime == DateTime.MinValue)
-                        _nakedSinceTime = startDt;
+                        _nakedSinceTime = pollTime;
 
                     // Grace period configured via StrategyProfile.NoStopGraceSeconds.
                     int graceSeconds = _profile != null ? Math.Max(0, _profile.NoStopGraceSeconds) : 20;
-                    double elapsed = (startDt - _nakedSinceTime).TotalSeconds;
+                    double elapsed = (pollTime - _nakedSinceTime).TotalSeconds;
                     // After the grace period, the detection count and the alert repeat on every
                     // poll while the position stays naked. Example: grace 20 s, naked from
                     // 10:00:00, so the first alert comes on the poll at or after 10:00:20.
@@ -772,7 +772,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     _nakedSinceTime = DateTime.MinValue;
                 }
 
-                PushPsiToHud(tick1Psi, false, startDt);
+                PushPsiToHud(polledPsi, false, pollTime);
             }
             catch (Exception ex) { LogMonitorException(nameof(PsiPollTick_OnUiThread), ex); }
         }

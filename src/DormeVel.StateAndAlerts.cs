@@ -167,12 +167,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		private sealed class Nt8DirCloseBroker : IDirCloseBroker
 		{
-			private readonly DormeVel _tm;
+			private readonly DormeVel _addOn;
 			private readonly DirClose _c;
 
-			public Nt8DirCloseBroker(DormeVel tm, DirClose c)
+			public Nt8DirCloseBroker(DormeVel addOn, DirClose c)
 			{
-				_tm = tm;
+				_addOn = addOn;
 				_c = c;
 			}
 
@@ -217,7 +217,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					// A failed pre-cancel is logged but does not stop the close order from going
 					// out.
 					try { _c.Acct.Cancel(working); }
-					catch (Exception ex) { _tm.LogWarning("[Guard] Direction close pre-cancel failed: " + ex.Message); }
+					catch (Exception ex) { _addOn.LogWarning("[Guard] Direction close pre-cancel failed: " + ex.Message); }
 				}
 				else if (working.Count > 0)
 				{
@@ -229,7 +229,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				Order order = _c.Acct.CreateOrder(_c.Instr, action, OrderType.Market, OrderEntry.Automated,
 					TimeInForce.Day, qty, 0.0, 0.0, "", "Guard reduce", NinjaTrader.Core.Globals.MaxDate, null);
 				_c.Acct.Submit(new[] { order });
-				_tm.LogWarning(string.Format("[Guard] Direction close submitted: {0} {1} {2} (live {3})",
+				_addOn.LogWarning(string.Format("[Guard] Direction close submitted: {0} {1} {2} (live {3})",
 					action, qty, _c.Instr.MasterInstrument.Name, liveNet));
 				// The view starts as Working, and Refresh later replaces that with the order's
 				// real state and fill.
@@ -244,18 +244,18 @@ namespace NinjaTrader.NinjaScript.AddOns
 				{
 					_c.Acct.Cancel(new[] { order });
 					v.CancelSent = true;
-					_tm.LogWarning("[Guard] Direction close: cancelling our close " + order.Id + " (" + order.OrderState + ")");
+					_addOn.LogWarning("[Guard] Direction close: cancelling our close " + order.Id + " (" + order.OrderState + ")");
 				}
 				catch (Exception ex)
 				{
-					_tm.LogWarning("[Guard] Direction close cancel failed: " + ex.Message);
+					_addOn.LogWarning("[Guard] Direction close cancel failed: " + ex.Message);
 				}
 			}
 		}
 
 		// ── Session history ───────────────────────────────────────────────────
 
-		private readonly ConcurrentQueue<(DateTime verdictTime, SessionDetail detail)> _pendingSaves =
+		private readonly ConcurrentQueue<(DateTime sessionDate, SessionDetail detail)> _pendingSaves =
 			new ConcurrentQueue<(DateTime, SessionDetail)>();
 
 

@@ -266,9 +266,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                     _engine.SetDebugLogger(msg => NinjaScript.Log(msg, LogLevel.Information));
                     if (CallbackRecorder.Enabled && _profile != null)
                     {
-                        var _s = _profile.Sensitivity;
+                        var sensitivity = _profile.Sensitivity;
                         // Profile + PSI constants for exact-state backtest reproduction.
-                        CallbackRecorder.ProfileSnapshot(_s.ToString(), _profile.RecoverySpeedMultiplier,
+                        CallbackRecorder.ProfileSnapshot(sensitivity.ToString(), _profile.RecoverySpeedMultiplier,
                             _profile.MaxDailyLossUsd, _profile.PauseAfterNLosses,
                             _profile.TradesPerSessionMin, _profile.TradesPerSessionMax,
                             _profile.SizeMin, _profile.SizeMax, _profile.MaxHoldMinutes,
@@ -450,8 +450,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                     Interlocked.Exchange(ref _isShuttingDown, 1);
                     // Session history bridge (even if PSI/baseline recording disabled)
                     // MUST use wall-clock. Flush(SessionData.SessionEndTime) would store DateTime.MinValue.
-                    var _terminatedAt = Globals.Now;
-                    _currentSession.Flush(_terminatedAt);
+                    var terminatedAt = Globals.Now;
+                    _currentSession.Flush(terminatedAt);
                     // Flush runs first, so the history entry and the detail file both carry the
                     // end time set just above.
                     _historyStore.Append(_currentSession.ToHistoryEntry(), LogWarning);

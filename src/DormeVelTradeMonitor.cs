@@ -104,9 +104,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (mode == TradingMode.Playback && _clock.IsPlaybackRewind(e.Time, PlaybackRewindToleranceMinutes)) ResetReplayRuntime("replay rewind");
 
                 // ---- Guard engine ----
-                var gruntime = RuntimeFor(mode);
+                var guardRuntime = RuntimeFor(mode);
                 IngestResult ingest;
-                if (gruntime == null)
+                if (guardRuntime == null)
                 {
                     // no license reached this account (or monitoring off): historical behavior unchanged.
                     ingest = new IngestResult { FeedPsi = true, LegIsAnchor = true };
@@ -115,8 +115,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     // The net position before this fill is supplied for positions the guard book
                     // does not know yet.
-                    var netBefore = NetBeforeForUnknownPosition(gruntime, account, fill, posKey, e);
-                    ingest = gruntime.OnFill(BuildFillFact(e, fill, standardAccountName, execTime, bootstrap, account, netBefore));
+                    var netBefore = NetBeforeForUnknownPosition(guardRuntime, account, fill, posKey, e);
+                    ingest = guardRuntime.OnFill(BuildFillFact(e, fill, standardAccountName, execTime, bootstrap, account, netBefore));
                 }
                 // Duplicate and corrected fills leave before the monitoring check, so nothing
                 // downstream ever sees them.
@@ -197,12 +197,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // Resetting to MinValue sends the next session check to the SetSessionDate
                     // branch, so the scrubbed session is never archived as a finished one.
                     _lastSessionDate = DateTime.MinValue;
-                    var _rewindPsi = _engine.CurrentPsi;
-                    _engine.StartNewSession(_rewindPsi, null);
+                    var rewindPsi = _engine.CurrentPsi;
+                    _engine.StartNewSession(rewindPsi, null);
                     ResetCommitAttributionTracking();
                     if (!_baselineRecordingSuspended)
-                        _baseline.StartNewSession(_rewindPsi, LogWarning);
-                    _currentSession = new SessionData { Date = DateTime.MinValue, PrevFinalPsi = _rewindPsi };
+                        _baseline.StartNewSession(rewindPsi, LogWarning);
+                    _currentSession = new SessionData { Date = DateTime.MinValue, PrevFinalPsi = rewindPsi };
                     _dailyLossBreachFired = false;
                 }
                 else if (_clock.IsPlaybackRewind(fill.Time, PlaybackRewindToleranceMinutes))
