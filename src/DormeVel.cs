@@ -322,9 +322,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                     ResetCommitAttributionTracking();
 
                     // Manual diagnostics, run once at startup when enabled in MeridianDevTools.
-                    if (MeridianDevTools.PsiV1RunOnStartup)
+                    if (MeridianDevTools.PsiRunOnStartup)
                     {
-                        try { MeridianDevTools.RunPsiV1Tests(); LogWarning("[TradeMonitor] PsiTestRunner complete — see Desktop/PsiTestResults.txt"); }
+                        try { MeridianDevTools.RunPsiTests(); LogWarning("[TradeMonitor] PsiTestRunner complete — see Desktop/PsiTestResults.txt"); }
                         catch (Exception psiTestEx) { LogWarning($"[TradeMonitor] PsiTestRunner exception: {psiTestEx.Message}"); }
                     }
 

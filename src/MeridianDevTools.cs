@@ -12,8 +12,8 @@ namespace NinjaTrader.NinjaScript.AddOns
     /// </summary>
     public static class MeridianDevTools
     {
-        /// <summary>Run <see cref="RunPsiV1Tests"/> at start.</summary>
-        public static bool PsiV1RunOnStartup = false;
+        /// <summary>Run <see cref="RunPsiTests"/> at start.</summary>
+        public static bool PsiRunOnStartup = false;
 
         /// <summary>Run <see cref="RunFlattenTests"/> at start.</summary>
         public static bool FlattenRunOnStartup = false;
@@ -27,7 +27,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// position left without a stop, the daily loss limit, recovery with time, a new session
         /// and the overnight decay — and writes each case's PASS/FAIL to PsiTestResults.txt.
         /// </summary>
-        public static void RunPsiV1Tests()
+        public static void RunPsiTests()
         {
             var r = new Results("PSI engine");
             DateTime t0 = DateTime.Today.AddHours(10);

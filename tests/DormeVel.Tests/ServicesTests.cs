@@ -358,7 +358,7 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
                 string[] lines = File.ReadAllLines(Path.Combine(dir, "FlattenVerifierTestResults.txt"));
                 Assert.Equal("ALL 6 PASSED", lines.Last());
                 Assert.Equal(6, lines.Count(l => l.StartsWith("PASS  ")));
-                MeridianDevTools.RunPsiV1Tests();
+                MeridianDevTools.RunPsiTests();
                 lines = File.ReadAllLines(Path.Combine(dir, "PsiTestResults.txt"));
                 Assert.Equal("ALL 8 PASSED", lines.Last());
                 Assert.StartsWith("PSI engine self-test", lines[0]);
