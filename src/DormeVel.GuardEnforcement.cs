@@ -191,7 +191,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 var sealHolds = new List<GuardHold>(CurrentHolds());
                 // AckBlock holds only change the log wording. Only cancel-all holds decide whether
                 // to seal.
-                bool sealEntryGateActive = sealHolds.Any(h => h.Source == HoldSource.AckBlock);
+                bool ackBlockActive = sealHolds.Any(h => h.Source == HoldSource.AckBlock);
                 if (!sealHolds.Any(IsCancelAllHold)) return;
 
                 // Need a pre-pause baseline to know where we should seal back to.
@@ -223,14 +223,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Single-flight per position: never queue a second reduce while one is still working.
                 if (!_reduceInFlight.TryAdd(posKey, (byte)1)) return;
                 LogWarning(String.Format("[Guard] Slipped entry during {0} — reducing {1} by {2} back to baseline {3} (live {4}; locks: {5})",
-                    sealEntryGateActive ? "ack-block" : "pause", posKey, Math.Abs(reduceBy), baseline, netAfterFill, DescribeHolds(sealHolds)));
+                    ackBlockActive ? "ack-block" : "pause", posKey, Math.Abs(reduceBy), baseline, netAfterFill, DescribeHolds(sealHolds)));
                 // baseline is a local int captured by the lambda, so every retry aims at this
                 // fill's baseline even if the ratchet moves later. The stillEnforcing check
                 // re-reads the holds, so clearing the pause stops the retries.
                 RunReduceWithVerify(acct, instr, posKey,
                     () => _guardEngine != null && CurrentHolds().Any(IsCancelAllHold),
                     live => GuardOrderPolicy.SlippedReduceQty(live, baseline, true, true),
-                    "slipped-entry during " + (sealEntryGateActive ? "ack-block" : "pause"));
+                    "slipped-entry during " + (ackBlockActive ? "ack-block" : "pause"));
 
                 // One toast per wall-clock burst so the trader sees what's happening.
                 if (!_slippedSealGate.IsActive())

@@ -446,22 +446,22 @@ namespace NinjaTrader.NinjaScript.AddOns
                     //   (a) Lifecycle still active -> mark it Removed and move it to
                     //       retiring, recovering the missed Remove.
                     //   (b) Lifecycle in retiring -> call TryRecordTrade.
-                    if (_lifecycles.TryGetValue(posKey, out PositionLifecycle snapActive)
-                        && snapActive != null)
+                    if (_lifecycles.TryGetValue(posKey, out PositionLifecycle activeLc)
+                        && activeLc != null)
                     {
                         // Order matters: the lifecycle is marked removed and placed in retiring
                         // before it leaves the active map, so it is never absent from both.
-                        snapActive.IsRemoved = true;
-                        _retiringLifecycles[posKey] = snapActive;
+                        activeLc.IsRemoved = true;
+                        _retiringLifecycles[posKey] = activeLc;
                         _lifecycles.TryRemove(posKey, out _);
                         NinjaScript.Log(string.Format(
                             "[INTEGRITY-B1] Missed Remove recovered — set IsRemoved, moved to retiring. posKey={0}",
                             posKey), LogLevel.Warning);
                     }
-                    if (_retiringLifecycles.TryGetValue(posKey, out PositionLifecycle snapR)
-                        && snapR != null)
+                    if (_retiringLifecycles.TryGetValue(posKey, out PositionLifecycle retiringLc)
+                        && retiringLc != null)
                     {
-                        TryRecordTrade(snapR);
+                        TryRecordTrade(retiringLc);
                     }
                     // Reported as applied even when neither map held the key.
                     changed = true;
