@@ -13,7 +13,6 @@ using NinjaTrader.Gui;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.Gui.Tools;
 using NinjaTrader.NinjaScript.AddOns;
-using GuardPauseMode = NinjaTrader.NinjaScript.AddOns.PauseModeType;
 
 namespace NinjaTrader.NinjaScript.AddOns
 {

@@ -807,7 +807,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                     var hudBadge = GetHudBadgeText();
                     _overlayWindow?.UpdateBaselineStatus(hudBadge);
                 }
-                _ = PsiNow;
                 _hubWindow?.UpdateSessionData(_currentSession);   // no-op when the hub is not open
 
                 EmitLifecycleParityLog();
