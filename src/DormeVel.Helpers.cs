@@ -164,7 +164,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (breach != null && psi < _lastNotifPsi)
                 {
                     _lastNotifPsi = psi;
-                    string dimName = PsiOverlayWindow.DimNamesStatic[breach.Dim - 1];
+                    string dimName = PsiOverlayWindow.DimNames[breach.Dim - 1];
                     new AlertToastWindow(string.Format("D{0} {1} — PSI {2}", breach.Dim, dimName, (int)psi),
                         false, "⚠  Your own limit broken", 7).Show();
                     classANotifFired = true;

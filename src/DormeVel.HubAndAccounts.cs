@@ -58,8 +58,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // The name table is zero-based, so D1 maps to slot 0; a shorter table falls back
                 // to "D" plus the number.
                 int nameIndex = commit.Dim - 1;
-                string dimName = nameIndex < PsiOverlayWindow.DimNamesStatic.Length
-                    ? PsiOverlayWindow.DimNamesStatic[nameIndex]
+                string dimName = nameIndex < PsiOverlayWindow.DimNames.Length
+                    ? PsiOverlayWindow.DimNames[nameIndex]
                     : "D" + commit.Dim;
                 string kind = commit.Kind == CommitClass.A ? "A" : "B";
                 NinjaScript.Log(string.Format("[PSI v2] commit {0:HH:mm:ss}  D{1}·{2} [{3}]  E+={4:F3}  P={5:F2}",

@@ -332,7 +332,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     double peak = psi.PeakSeverityPerDim != null && psi.PeakSeverityPerDim.Length > dim ? psi.PeakSeverityPerDim[dim] : 0.0;
                     string last = psi.DimLastClass != null && psi.DimLastClass.Length > dim ? psi.DimLastClass[dim].ToString() : "-";
                     Line(_psiInfo, string.Format(CultureInfo.InvariantCulture, "D{0} {1}: peak {2:F2} · last commit {3}",
-                        dim, PsiOverlayWindow.DimNamesStatic[dim - 1], peak, last));
+                        dim, PsiOverlayWindow.DimNames[dim - 1], peak, last));
                 }
                 CommitEvent[] commits = psi.RecentCommits;
                 if (commits != null && commits.Length > 0)

@@ -16,7 +16,7 @@ namespace NinjaTrader.NinjaScript.AddOns
     public class PsiOverlayWindow : Window
     {
         /// <summary>The dimension names, D1 first (slot 0) to D7.</summary>
-        public static readonly string[] DimNamesStatic =
+        public static readonly string[] DimNames =
         {
             "Revenge", "StopMgmt", "Oversize", "Hold", "Overstay", "RuleViol", "Overtrade"
         };
@@ -96,7 +96,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             for (int i = 0; i < 7; i++)
             {
                 dims.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                var name = new TextBlock { Text = "D" + (i + 1) + " " + DimNamesStatic[i], Margin = new Thickness(0, 1, 6, 1) };
+                var name = new TextBlock { Text = "D" + (i + 1) + " " + DimNames[i], Margin = new Thickness(0, 1, 6, 1) };
                 _dimBars[i] = new ProgressBar { Minimum = 0, Maximum = 100, Height = 10, VerticalAlignment = VerticalAlignment.Center };
                 _dimValues[i] = new TextBlock { Text = "—", MinWidth = 40, TextAlignment = TextAlignment.Right };
                 Grid.SetRow(name, i);
