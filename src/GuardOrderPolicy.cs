@@ -4,7 +4,7 @@ using NinjaTrader.Cbi;
 
 namespace NinjaTrader.NinjaScript.AddOns
 {
-    // v1.7.0 — the remembered view of one direction-close order.
+    // The remembered view of one direction-close order.
     public sealed class DirCloseOrderView
     {
         public int Qty;
@@ -16,7 +16,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         public object Tag;
     }
 
-    // v1.7.0 — OrderState classification for reading an order's status.
+    // OrderState classification for reading an order's status.
     public static class DirCloseOrderState
     {
         // Statuses the broker can still act on.
@@ -27,7 +27,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
     }
 
-    // v1.7.0 — the per-direction-close decision, advanced one poll at a time.
+    // The per-direction-close decision, advanced one poll at a time.
     public sealed class DirectionCloseRun
     {
         public readonly List<DirCloseOrderView> Orders = new List<DirCloseOrderView>();
@@ -124,7 +124,7 @@ namespace NinjaTrader.NinjaScript.AddOns
     }
 
     /// <summary>
-    /// v1.6.16 R6 — pure order-enforcement policy, testable without NinjaTrader objects.
+    /// Pure order-enforcement policy, testable without NinjaTrader objects.
     /// </summary>
     public static class GuardOrderPolicy
     {
@@ -158,7 +158,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return liveEntry && enforcing && IsNewEntryOrder(action, oco);
         }
 
-        // ---- v1.6.17 fortification (E): size-aware admission ----
+        // ---- size-aware admission ----
 
         // An enforcement cancel must only ever decline a position-OPENING order. netPosition is the
         // account's net position at submit time: an order that adds to it (buy while >= 0, sell
@@ -189,7 +189,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                  : false;
         }
 
-        // ---- v1.6.18: close-preservation, slippage guard, size cap ----
+        // ---- close-preservation, slippage guard, size cap ----
         // All PURE so they are unit-testable without NinjaTrader objects.
 
         // Size-cap check for a CONSTRUCTION order (entry). Non-positive cap means the gate
@@ -209,7 +209,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return enforcingCancelPause && isEntryFill && baselineNet == 0;
         }
 
-        // ---- v1.6.19: size-aware slippage guard ----
+        // ---- size-aware slippage guard ----
         // Corrective qty for an entry fill that slipped through an enforcing cancel-pause, measured
         // against the ratcheted per-instrument baseline: a position on the other side of the
         // baseline is flattened; a same-side position is trimmed back to the baseline. Signed:
@@ -256,7 +256,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return System.Math.Abs(live) >= System.Math.Abs(oldBaseline) ? oldBaseline : live;
         }
 
-        // v1.6.19: size cap as a corrective order — the overshoot beyond cap, signed to reduce.
+        // Size cap as a corrective order — the overshoot beyond cap, signed to reduce.
         // Non-positive cap or a position within the cap returns 0.
         public static int SizeCapReduceQty(int currentSignedNet, int cap)
         {
@@ -279,7 +279,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return liveEntry && enforcing && IsNewEntryOrder(action, oco, netPosition);
         }
 
-        // v1.6.17 fortification (F): admission gate. Returns true when a live new-entry order must
+        // Admission gate. Returns true when a live new-entry order must
         // be declined by policy: its order type is blocked, or its qty exceeds the per-order size
         // cap (a non-positive cap disables that check).
         public static bool ShouldRejectByPolicy(OrderAction action, string oco, OrderState state,
@@ -309,7 +309,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return false;
         }
 
-        // v1.7.0 — a close/flatten order (see IsCloseOrder) holds back a flatten retry.
+        // A close/flatten order (see IsCloseOrder) holds back a flatten retry.
         public static bool BlocksFlattenRetry(string orderName)
         {
             return IsCloseOrder(orderName);
@@ -334,7 +334,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return Math.Max(0, Math.Abs(qty) - a);
         }
 
-        // v1.7.0 — the signed close qty for the forbidden direction, bounded by what is still owed
+        // The signed close qty for the forbidden direction, bounded by what is still owed
         // and by the live net on that side.
         public static int DirectionCloseQty(int remaining, int forbiddenSide, int liveNet)
         {

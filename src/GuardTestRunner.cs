@@ -168,7 +168,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             G071_Slip_NoFlattenForClosingFill();
             G072_Slip_NoFlattenWhenNoPause();
 
-            // G073-G074: Reduce-to-baseline + ratchet (Step 2, pure decision logic only)
+            // G073-G074: Reduce-to-baseline + ratchet (pure decision logic only)
             Section("G073–G074 — Reduce-to-baseline + ratchet (step 2 pure decision)");
             G073_Reduce_ToBaseline();
             G074_Ratchet_OnlyDown();
@@ -1265,7 +1265,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G072 not enforcing → no seal", !GuardOrderPolicy.SlippedFlattenToFlat(false, true, 0));
         }
 
-        // G073-G074: Reduce-to-baseline + ratchet (Step 2 — pure policy logic)
+        // G073-G074: Reduce-to-baseline + ratchet (pure policy logic)
         private static void G073_Reduce_ToBaseline()
         {
             Title("G073 — SlippedReduceQty: remove only the excess over the (ratcheted) baseline");

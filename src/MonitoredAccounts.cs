@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace NinjaTrader.NinjaScript.AddOns
 {
-    /// <summary>Pure planning logic for the Monitored Accounts dialog (v1.3.2.22).
+    /// <summary>Pure planning logic for the Monitored Accounts dialog.
     /// Every live NT type (Strategy, Cbi.Account, ListBox) stays in the dialog shell;
     /// only the decisions live here so the test runner covers them.</summary>
     public static class MonitoredAccounts
@@ -11,8 +11,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// <summary>Connected accounts first, then any subscribed account offline
         /// (disconnected / simulator down). Order-preserving, duplicate-free, null-safe —
         /// the checkbox list must never lose a persisted account just because its gateway
-        /// is down (v1.3.2.21 only showed connected accounts, so a gateway drop
-        /// unsubscribed an account without the user noticing).</summary>
+        /// is down (a list of connected accounts only would let a gateway drop
+        /// unsubscribe an account without the user noticing).</summary>
         public static List<string> SettingsList(IEnumerable<string> connected, IEnumerable<string> subscribed)
         {
             // Null inputs act as empty and null or empty names are dropped. Contains keeps only
@@ -28,7 +28,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return list;
         }
 
-        /// <summary>v1.3.2.30 — B.7: the checkbox dialog must never SAVE an account as
+        /// <summary>The checkbox dialog must never SAVE an account as
         /// un-monitored while its strategy cannot release it. Un-ticking such a row is
         /// refused (it stays ticked and is saved). Ordering follows the rows' display
         /// order.</summary>
@@ -71,8 +71,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             return selected;
         }
 
-        /// <summary>Plans the v1.3.2.23 resubscription (v1.3.2.24: now also the
-        /// teardown plan). Against the provider's connected-account list:
+        /// <summary>Plans the resubscription and the
+        /// teardown. Against the provider's connected-account list:
         /// subscribe = connected the strategy should monitor but isn't subscribed to
         /// (self-heal); release = subscribed but no longer matching the account filter
         /// (singleton-holder cleanup: leaving an unused account subscribed to the

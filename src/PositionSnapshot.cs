@@ -6,11 +6,11 @@ namespace NinjaTrader.NinjaScript.AddOns
     /// <summary>Pure value object for the demon logic.
     ///   Created on the NT thread, so the background thread evaluates a
     ///   stable view of the position while NT keeps mutating the live one.
-    ///   v1.7.0.0 — HoldSeconds is captured here, on the NT thread: sampling
+    ///   HoldSeconds is captured here, on the NT thread: sampling
     ///   EntryTime.AddSeconds on the worker thread raced the fill handler's EntryTime
     ///   write (a torn DateTime) and blew the demon sweep up with an uncaught
     ///   background-thread ArgumentOutOfRangeException.
-    ///   v1.7.0.0 Phase Two — MinUnrealizedPnl and HasStopOrder are SNAPSHOTTED per
+    ///   MinUnrealizedPnl and HasStopOrder are SNAPSHOTTED per
     ///   sweep (high-water and stop order are both stale between loss-release
     ///   heartbeats, so the rule only ever saw the entry tick and the bootstrap
     ///   Eagle stop).</summary>
