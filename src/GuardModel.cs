@@ -341,10 +341,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (!c.PriceArmed)
                 {
                     c.PriceArmedGeneration = p.Generation;
-                    bool closedAlreadyPast =
+                    bool wasOnOtherSide =
                         c.Type == GuardConditionType.PriceBelow ? p.HighSinceLive > c.Threshold
                                                                 : p.LowSinceLive < c.Threshold;
-                    if (closedAlreadyPast || !GuardPrice.Reached(c.Type, p.Last, c.Threshold))
+                    if (wasOnOtherSide || !GuardPrice.Reached(c.Type, p.Last, c.Threshold))
                         c.PriceArmed = true;
                 }
             }

@@ -92,12 +92,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             // Remaining need is Owed less every child's fills, e.g. Owed 5 with fills 2 and 1
             // gives 2. Overfills make it negative, which also counts as Done.
-            int wired = Owed - FilledTotal;
-            if (wired <= 0) return DirCloseStatus.Done;
+            int need = Owed - FilledTotal;
+            if (need <= 0) return DirCloseStatus.Done;
 
             // The close is capped by the live net on the forbidden side: need 2, forbidden +1,
             // live net +5 gives -2 (sell 2); live net -3 gives 0.
-            int n = GuardOrderPolicy.DirectionCloseQty(wired, Forbidden, b.LiveNet());
+            int n = GuardOrderPolicy.DirectionCloseQty(need, Forbidden, b.LiveNet());
             if (n == 0)
             {
                 _emptyPolls++;
@@ -330,8 +330,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Example: forbidden short (-1), sell 5 while net is +3. The long 3 absorbs part of
             // the sell, so the budget is 2.
             if (forbiddenSide == 0 || Math.Sign(side) != Math.Sign(forbiddenSide)) return 0;
-            int a = Math.Max(0, -Math.Sign(forbiddenSide) * netAtSubmit);
-            return Math.Max(0, Math.Abs(qty) - a);
+            int absorbed = Math.Max(0, -Math.Sign(forbiddenSide) * netAtSubmit);
+            return Math.Max(0, Math.Abs(qty) - absorbed);
         }
 
         // The signed close qty for the forbidden direction, bounded by what is still owed

@@ -46,17 +46,17 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             string root = string.IsNullOrEmpty(f.Root) ? InstrumentRoot.Of(f.Contract) : f.Root;
             _engine.NoteRoot(root);
-            int f0 = _engine.ForbiddenSideAt(root, at);
+            int forbidden = _engine.ForbiddenSideAt(root, at);
             int side = Math.Sign(f.Side);
-            if (f0 == 0 || side != f0) return null;
+            if (forbidden == 0 || side != forbidden) return null;
             int qty = (int)Math.Round(Math.Abs(f.Qty));
             int pre = _book.SignedNetOf(f.Account, f.Contract);
             int post = pre - side * qty;
             // This runs after the book has ingested the fill, so pre is the net with this fill and
             // post backs it out; overshoot is only the exposure this fill added on the forbidden
-            // side. Example: f0=+1, side=+1, qty=3, pre=2 gives post=-1 and overshoot 2-0=2,
+            // side. Example: forbidden=+1, side=+1, qty=3, pre=2 gives post=-1 and overshoot 2-0=2,
             // because one of the three contracts only closed a short.
-            int overshoot = Math.Max(0, f0 * pre) - Math.Max(0, f0 * post);
+            int overshoot = Math.Max(0, forbidden * pre) - Math.Max(0, forbidden * post);
             if (overshoot <= 0) return null;
             // A sealed leg is not trimmed.
             if (r.SealLeg) return null;                 // banned already.
@@ -68,7 +68,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 // The budget is computed once per order and then drawn down, so partial fills of
                 // one order share a single trim budget.
-                if (!d.Remaining.HasValue) d.Remaining = GuardOrderPolicy.DirectionBudget(d.Side, d.Qty, d.Net, f0);
+                if (!d.Remaining.HasValue) d.Remaining = GuardOrderPolicy.DirectionBudget(d.Side, d.Qty, d.Net, forbidden);
                 remaining = d.Remaining.Value;
             }
             // An order never seen at entry has remaining 0, so it is never trimmed; a positive
@@ -169,11 +169,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Hold state the engine is enforcing BEFORE this fill.
                 List<GuardHold> holdsNow = _engine.HoldsAt(fillAt);
                 bool lockActive = holdsNow.Any(h => h.Scope == HoldScope.AllEntries);
-                bool loanActive = holdsNow.Any(h => h.Scope == HoldScope.NewDecisionsOnly);
+                bool newDecisionHoldActive = holdsNow.Any(h => h.Scope == HoldScope.NewDecisionsOnly);
 
                 r = _book.Ingest(f);
                 journalLines = _book.DrainJournal();
-                if (!r.Duplicate) step = JudgeFillLocked(f, r, fillAt, fromJournal, lockActive, loanActive, step);
+                if (!r.Duplicate) step = JudgeFillLocked(f, r, fillAt, fromJournal, lockActive, newDecisionHoldActive, step);
             }
             // WriteJournal takes _io and then _sync, so file writes must stay after the _sync
             // block; calling them while holding _sync would reverse that lock order.
@@ -183,7 +183,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return r;
         }
 
-        private GuardStep JudgeFillLocked(FillFact f, IngestResult r, DateTime fillAt, bool fromJournal, bool lockActive, bool loanActive, GuardStep step)
+        private GuardStep JudgeFillLocked(FillFact f, IngestResult r, DateTime fillAt, bool fromJournal, bool lockActive, bool newDecisionHoldActive, GuardStep step)
         {
             if (r.Corrected)
                 return Chain(step, _engine.OnLevels(LevelsLocked(MaxNow(fillAt)), MaxNow(fillAt)));
@@ -211,7 +211,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 bool ban = od == null || od.SealedByGuard;
                 // An all-entries hold seals any opened leg; a new-decisions-only hold seals it
                 // only for a new decision or an add to an already sealed one.
-                if (lockActive || (loanActive && ban)) r.SealLeg = true;
+                if (lockActive || (newDecisionHoldActive && ban)) r.SealLeg = true;
             }
 
             if (r.SealLeg && r.DecisionOpened != null)
@@ -399,7 +399,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Raise(step);
         }
 
-        public void OnMonitoredAccountsChanged(IEnumerable<(string account, bool monitored)> accounts)
+        public void OnMonitoredAccountsChanged(IEnumerable<(string account, bool practice)> accounts)
         {
             lock (_sync) { _book.SetMonitoredAccounts(accounts); }
         }
@@ -564,8 +564,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             foreach (GuardRule r in _engine.Rules)
             {
                 if (r == null || !r.Enabled) continue;
-                double sig = Math.Abs(r.MinLossUsdForStreak);
-                if (!streaks.ContainsKey(sig)) streaks[sig] = _book.StreakAbove(sig);
+                double minLoss = Math.Abs(r.MinLossUsdForStreak);
+                if (!streaks.ContainsKey(minLoss)) streaks[minLoss] = _book.StreakAbove(minLoss);
             }
             if (!streaks.ContainsKey(0)) streaks[0] = _book.StreakAbove(0);
             DateTime? first = _book.FirstOpenedToday;
