@@ -225,8 +225,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     RebuildLocked();
                     // The rebuild has already applied this fill, so its result is read off the
                     // rebuilt book instead of applying it a second time.
-                    res = ResultForLastFillLocked(copy);
-                    return res;
+                    return ResultForLastFillLocked(copy);
                 }
                 // A REPLAYED fill whose timestamp precedes an already-applied
                 // fill is moved into time order and the book rebuilt:
@@ -236,28 +235,26 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // This finds the first event stamped strictly later than the new fill; broker
                     // flats compare by FlatAt. Equal timestamps keep arrival order, and a lone
                     // event has nothing to compare against.
-                    int li = _events.Count > 1
+                    int insertAt = _events.Count > 1
                         ? _events.FindIndex(delegate(BookEvent e)
                           { return !ReferenceEquals(e, ev)
                               && (e.Fill != null ? e.Fill.At
                                   : e.FlatAt) > copy.At; }) : -1;
-                    if (li >= 0)
+                    if (insertAt >= 0)
                     {
                         // The new event was appended just above, so it is always the last element
                         // here.
                         _events.RemoveAt(_events.Count - 1);
-                        _events.Insert(li, ev);
+                        _events.Insert(insertAt, ev);
                         RebuildLocked();
                         // The rebuild refilled ev.Touched, and that list is how this event's
                         // effects are recovered.
-                        res = ResultForEventLocked(ev);
-                        return res;
+                        return ResultForEventLocked(ev);
                     }
                 }
                 // This is the common path: an in-order fill is applied incrementally with no
                 // rebuild.
-                res = ApplyFillLocked(ev);
-                return res;
+                return ApplyFillLocked(ev);
             }
         }
 
@@ -625,7 +622,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 // The sign of the threshold is ignored: 50 and -50 both mean "losses worse than
                 // -50".
-                double minLoss = (double)Math.Abs(minLossUsd);
+                double minLoss = Math.Abs(minLossUsd);
                 List<Decision> closed = TodayLocked()
                     .Where(delegate(Decision d)
                         { return DecisionOutcome.IsClosed(d) && DecisionOutcome.PnlKnown(d); })
@@ -1153,14 +1150,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 return res;
             }
             // Otherwise the most recent leg of this account and contract.
-            Leg any = _allLegs.LastOrDefault(delegate(Leg l) { return l.Account == f.Account && l.Contract == f.Contract; });
-            if (any != null)
+            Leg latest = _allLegs.LastOrDefault(delegate(Leg l) { return l.Account == f.Account && l.Contract == f.Contract; });
+            if (latest != null)
             {
-                res.LegIsAnchor = any.IsAnchor;
-                res.FeedPsi = any.IsAnchor;
+                res.LegIsAnchor = latest.IsAnchor;
+                res.FeedPsi = latest.IsAnchor;
                 Decision d;
-                if (any.DecisionId != null && _decById.TryGetValue(any.DecisionId, out d)
-                    && DecisionOutcome.IsClosed(d) && DecisionOutcome.ClosedAt(d) == any.ClosedAt)
+                if (latest.DecisionId != null && _decById.TryGetValue(latest.DecisionId, out d)
+                    && DecisionOutcome.IsClosed(d) && DecisionOutcome.ClosedAt(d) == latest.ClosedAt)
                     res.DecisionClosed = d;
             }
             // The close is recorded as reported, so a later fill does not report it again.
