@@ -75,7 +75,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Section("G013–G020 — Edge-trigger Latch (CooldownMinutes not read)");
             G013_EdgeTrigger_FiresOnce_WhileConditionPersists();
             G014_EdgeTrigger_RearmAfterConditionClears();
-            G015_Cooldown_SuppressesImmediateRefire();
+            G015_Latch_SuppressesImmediateRefire();
             G016_EdgeTrigger_NoRefireWhileStillTrue();
             G017_CooldownZero_EdgeTriggerOnly();
             G018_CooldownZero_RearmAfterConditionClears();
@@ -90,32 +90,32 @@ namespace NinjaTrader.NinjaScript.AddOns
             G024_Confirmation_NotUsedForToast();
             G025_Confirmation_NotUsedForAcknowledge();
             G026_Confirmation_ZeroFiresImmediately();
-            G027_Cooldown_SuppressesRefire();
+            G027_CooldownNotRead_RefireExtendsLock();
 
             // G028-G032: multiple concurrent held rules — every enabled rule judged in one step;
             // nothing suppresses another rule's judging, including while a pause holds.
             Section("G028–G032 — Several Rules at Once (a pause never stops judging)");
-            G028_Priority_PauseSuppressesEvaluation();
-            G029_Priority_HigherActionWinsSimultaneous();
+            G028_RunningPause_DoesNotStopJudging();
+            G029_SimultaneousRules_AllFire();
             G030_MasterEnabled_False_NeverFires();
             G031_MultipleRules_LowerPriorityAlsoFires();
-            G032_PauseSuppressesAllRules();
+            G032_PauseToastRiskAlert_AllFireOnce();
 
             // G033-G037: Pause/lock state machine
             Section("G033–G037 — Lock State Machine");
-            G033_Pause_IsPauseActive_AfterActivation();
+            G033_Pause_LockInForce_AfterActivation();
             G034_Pause_Tick_ExpiresAtDuration();
-            G035_Pause_Tick_PauseExpiredEventFiredOnce();
+            G035_Pause_Tick_ReleaseReportedOnce();
             G036_Pause_ForceReset_ClearsImmediately();
-            G037_Pause_ForceReset_PauseExpiredFiredOnce();
+            G037_Pause_ForceReset_EndsForGood();
 
             // G038-G043: Lock persistence (guard_state.json)
             Section("G038–G043 — Lock Persistence (guard_state.json; 1.5.8 file read once)");
             G038_Persistence_SaveAndRestoreActiveFile();
             G039_Persistence_NoFileWhenNoPause();
             G040_Persistence_ExpiredFileDeletedOnRestore();
-            G041_Persistence_ForceResetDeletesFile();
-            G042_Persistence_NaturalExpiryDeletesFile();
+            G041_Persistence_ForceResetRemovesLock();
+            G042_Persistence_NaturalExpiryRemovesLock();
             G043_Persistence_RestoredPauseIsActive();
 
             // G044-G048: MinLossUsdForStreak filter
@@ -123,7 +123,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             G044_MinLoss_SmallLossNotCounted();
             G045_MinLoss_LargeLossCounted();
             G046_MinLoss_ZeroThreshold_AllLossesCounted();
-            G047_MinLoss_WinDoesNotClearFilteredStreak();
+            G047_MinLoss_WinClearsFilteredStreak();
             G048_MinLoss_MixedLossesAboveAndBelow();
 
             // G049-G053: Gate conditions
@@ -132,7 +132,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             G050_RuleDisabled_NeverFires();
             G051_EmptyConditions_NeverFires();
             G052_MasterEnabled_Toggle_WorksCorrectly();
-            G053_ZeroPsiThreshold_AlwaysFires();
+            G053_ZeroPsiThreshold_NeverFires();
 
             // G054-G058: Condition logic ALL vs ANY
             Section("G054–G058 — Condition Logic ALL vs ANY");
@@ -151,9 +151,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             // G063-G067: Legacy Disconnect enforcement path
             Section("G063–G067 — Legacy Disconnect Action");
-            G063_LegacyDisconnect_SetsIsPauseActive();
+            G063_LegacyDisconnect_PutsLockInForce();
             G064_LegacyDisconnect_UsesLockMinutes();
-            G065_LegacyDisconnect_IsDisconnectActive();
+            G065_LegacyDisconnect_LocksInDisconnectMode();
             G066_LegacyDisconnect_TickExpires();
             G067_LegacyDisconnect_ForceResetClears();
 
@@ -454,7 +454,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G014 re-fires after condition clears and re-enters", w.Notified(rule) == 2);
         }
 
-        private static void G015_Cooldown_SuppressesImmediateRefire()
+        private static void G015_Latch_SuppressesImmediateRefire()
         {
             Title("G015 — a still-true condition does not re-fire (the latch holds it; CooldownMinutes=10 is not read)");
             var w = NewWorld("g015");
@@ -609,7 +609,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         // CooldownMinutes is not read: a genuine clear and re-cross re-fires, and the re-fire
         // extends the rule's one lock rather than stacking a second.
-        private static void G027_Cooldown_SuppressesRefire()
+        private static void G027_CooldownNotRead_RefireExtendsLock()
         {
             Title("G027 — CooldownMinutes is not read: a genuine re-cross re-fires; the re-fire extends the one lock");
             var w = NewWorld("g027");
@@ -634,7 +634,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         // A running pause no longer gates anything: the pausing rule does NOT fire a second
         // time (latched), but judging of every other rule continues.
-        private static void G028_Priority_PauseSuppressesEvaluation()
+        private static void G028_RunningPause_DoesNotStopJudging()
         {
             Title("G028 — a running pause does NOT stop judging; the pausing rule does not fire again");
             var w = NewWorld("g028");
@@ -651,7 +651,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G028 the pause rule does not fire a second time (latched)", w.Fired(tradingRule) == 1);
         }
 
-        private static void G029_Priority_HigherActionWinsSimultaneous()
+        private static void G029_SimultaneousRules_AllFire()
         {
             Title("G029 — When multiple rules fire, all fire (each is independent)");
             var w = NewWorld("g029");
@@ -691,7 +691,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G031 both independent rules fire", w.Notified(psiRule) == 1 && w.Notified(lossRule) == 1);
         }
 
-        private static void G032_PauseSuppressesAllRules()
+        private static void G032_PauseToastRiskAlert_AllFireOnce()
         {
             Title("G032 — pause + toast + risk alert met together: all three fire once; nothing repeats while latched");
             var w = NewWorld("g032");
@@ -715,7 +715,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // G033-G037: Pause / lock state machine
         // =========================================================
 
-        private static void G033_Pause_IsPauseActive_AfterActivation()
+        private static void G033_Pause_LockInForce_AfterActivation()
         {
             Title("G033 — the pause's lock is in force immediately after TradingPause fires");
             var w = NewWorld("g033");
@@ -742,7 +742,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G034 no lock after the pause end-time passes", w.HoldOf(rule) == null);
         }
 
-        private static void G035_Pause_Tick_PauseExpiredEventFiredOnce()
+        private static void G035_Pause_Tick_ReleaseReportedOnce()
         {
             Title("G035 — the release reaches the host exactly once when the pause expires on the tick");
             var w = NewWorld("g035");
@@ -769,7 +769,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G036 no lock after ForceReset", w.HoldOf(rule) == null);
         }
 
-        private static void G037_Pause_ForceReset_PauseExpiredFiredOnce()
+        private static void G037_Pause_ForceReset_EndsForGood()
         {
             Title("G037 — ForceReset ends the lock once and for good (persisted; a restart does not resurrect it)");
             var w = NewWorld("g037");
@@ -843,7 +843,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 w.HoldOf(rule) != null && !File.Exists(w.LegacyPausePath));
         }
 
-        private static void G041_Persistence_ForceResetDeletesFile()
+        private static void G041_Persistence_ForceResetRemovesLock()
         {
             Title("G041 — ForceReset removes the lock from guard_state.json");
             var w = NewWorld("g041");
@@ -856,7 +856,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G041 the lock is gone from guard_state.json after ForceReset", !w.StateHasHold(rule));
         }
 
-        private static void G042_Persistence_NaturalExpiryDeletesFile()
+        private static void G042_Persistence_NaturalExpiryRemovesLock()
         {
             Title("G042 — Natural expiry on the tick removes the lock from guard_state.json");
             var w = NewWorld("g042");
@@ -927,7 +927,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G046 fires on two small losses (MinLossUsd=0)", w.Notified(rule) == 1);
         }
 
-        private static void G047_MinLoss_WinDoesNotClearFilteredStreak()
+        private static void G047_MinLoss_WinClearsFilteredStreak()
         {
             Title("G047 — losses below the filter neither count nor clear; a win clears the filtered streak");
             var w = NewWorld("g047");
@@ -1001,7 +1001,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             Assert("G052 rule fires only after MasterEnabled toggled true", w.Notified(rule) == 1);
         }
 
-        private static void G053_ZeroPsiThreshold_AlwaysFires()
+        private static void G053_ZeroPsiThreshold_NeverFires()
         {
             Title("G053 — PsiBelow=0 is always false (PSI never goes below 0)");
             // PSI is clamped to [0, 100], so Threshold=0 should never fire on PsiBelow
@@ -1149,7 +1149,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // G063-G067: Legacy Disconnect (the lock IS the disconnect: a Disconnect hold +
         // a DisconnectNow step to the host)
 
-        private static void G063_LegacyDisconnect_SetsIsPauseActive()
+        private static void G063_LegacyDisconnect_PutsLockInForce()
         {
             Title("G063 — Legacy Disconnect action puts a lock in force");
             var w = NewWorld("g063");
@@ -1168,7 +1168,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             AssertGreater("G064 lock remaining > 19 min (LockMinutes=20)", h != null ? (h.UntilUtc - w.Clock.UtcNow).TotalMinutes : 0, 19.0);
         }
 
-        private static void G065_LegacyDisconnect_IsDisconnectActive()
+        private static void G065_LegacyDisconnect_LocksInDisconnectMode()
         {
             Title("G065 — Legacy Disconnect locks with disconnect semantics (lock Mode + DisconnectNow to the host)");
             var w = NewWorld("g065");
@@ -1838,20 +1838,20 @@ namespace NinjaTrader.NinjaScript.AddOns
             // A rest-of-day disconnect joined by a timed one that runs past the close reconnects
             // at the timed end; a rest-of-day one joining a running timed one stays down.
             var joined = NewWorld("g082h");
-            var ender30 = joined.Add(MakeRule(GuardActionType.TradingPause, GuardConditionType.SessionPnlBelow, 100,
+            var restOfDay = joined.Add(MakeRule(GuardActionType.TradingPause, GuardConditionType.SessionPnlBelow, 100,
                 pauseDuration: 0, pauseMode: PauseModeType.Disconnect));
-            var closer = joined.Add(MakeRule(GuardActionType.TradingPause, GuardConditionType.SessionPnlBelow, 300,
+            var timed30 = joined.Add(MakeRule(GuardActionType.TradingPause, GuardConditionType.SessionPnlBelow, 300,
                 pauseDuration: 30, pauseMode: PauseModeType.Disconnect));
             // Worked times: the first -200 loss closes at 20:30 UTC and takes the session to -200,
-            // below -100, so ender30 locks to the 21:00 close. The second closes at 20:55 and
-            // takes it to -400, below -300, so closer locks 30 minutes, to 21:25.
+            // below -100, so restOfDay locks to the 21:00 close. The second closes at 20:55 and
+            // takes it to -400, below -300, so timed30 locks 30 minutes, to 21:25.
             joined.Clock.UtcNow = close.AddMinutes(-30).AddSeconds(-30);
             joined.Trade(-200, "A");   // starts the rest-of-day lock (to the close)
             joined.Clock.UtcNow = close.AddMinutes(-5).AddSeconds(-30);
             joined.Trade(-200, "A");   // joins it with the timed 30-minute one (to 17:25)
             Assert("G082 rest-of-day (to 17:00) then 30-min (to 17:25): both in force",
-                joined.HoldOf(ender30) != null && joined.HoldOf(ender30).UntilUtc == close
-                && joined.HoldOf(closer) != null && joined.HoldOf(closer).UntilUtc == close.AddMinutes(25));
+                joined.HoldOf(restOfDay) != null && joined.HoldOf(restOfDay).UntilUtc == close
+                && joined.HoldOf(timed30) != null && joined.HoldOf(timed30).UntilUtc == close.AddMinutes(25));
             // One disconnect in force runs past the close, so the gate must answer reconnect even
             // though a rest-of-day disconnect is also held.
             Assert("G082 rest-of-day then a 30-min disconnect to 17:25: reconnects at 17:25",
@@ -1877,13 +1877,13 @@ namespace NinjaTrader.NinjaScript.AddOns
             // The legacy Disconnect action is the same: a 10-minute lock from 16:55 New York
             // ends at 17:05 and reconnects.
             var legacy = NewWorld("g082j");
-            var fence = legacy.Add(LegacyDisconnectRule("OldDisconnect1655", 10));
+            var legacyRule = legacy.Add(LegacyDisconnectRule("OldDisconnect1655", 10));
             // No trade is placed here. The clock is set directly, the tick at PSI 70 fires the
             // legacy rule, and its 10-minute LockMinutes runs from 20:55:00 to 21:05.
             legacy.Clock.UtcNow = close.AddMinutes(-5);
             legacy.Tick(70);
             Assert("G082 legacy Disconnect (10 min) at 16:55: until 17:05 and reconnects",
-                legacy.HoldOf(fence) != null && legacy.HoldOf(fence).UntilUtc == close.AddMinutes(5)
+                legacy.HoldOf(legacyRule) != null && legacy.HoldOf(legacyRule).UntilUtc == close.AddMinutes(5)
                 && DisconnectEnd.Reconnects(legacy.Engine.ActiveHolds, legacy.Clock.UtcNow));
 
             // Friday 23 Oct closes at 21:00 UTC.
@@ -1917,7 +1917,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 DisconnectEnd.Reconnects(new[] { cancel }, close.AddMinutes(-5)));
 
             // A rest-of-day lock still listed after the close keeps the computer down.
-            var strictOld = new List<GuardHold>
+            var staleRestOfDay = new List<GuardHold>
             {
                 new GuardHold { Source = HoldSource.Rule, Mode = PauseModeType.Disconnect,
                                 UntilUtc = close }
@@ -1926,16 +1926,16 @@ namespace NinjaTrader.NinjaScript.AddOns
             // s after it. A rest-of-day disconnect must not reconnect just because a tick arrives
             // after its end and before the hold is removed.
             Assert("G082 rest-of-day lock still listed, asked at 17:00:00.001: stays down",
-                !DisconnectEnd.Reconnects(strictOld, close.AddMilliseconds(1)));
+                !DisconnectEnd.Reconnects(staleRestOfDay, close.AddMilliseconds(1)));
             Assert("G082 rest-of-day lock still listed, asked at 17:00:05 (a late tick): stays down",
-                !DisconnectEnd.Reconnects(strictOld, close.AddSeconds(5)));
-            var strictFriday = new List<GuardHold>
+                !DisconnectEnd.Reconnects(staleRestOfDay, close.AddSeconds(5)));
+            var staleFridayRestOfDay = new List<GuardHold>
             {
                 new GuardHold { Source = HoldSource.Rule, Mode = PauseModeType.Disconnect,
                                 UntilUtc = friday }
             };
             Assert("G082 Friday rest-of-day lock still listed, asked at 17:00:00.001: stays down",
-                !DisconnectEnd.Reconnects(strictFriday, friday.AddMilliseconds(1)));
+                !DisconnectEnd.Reconnects(staleFridayRestOfDay, friday.AddMilliseconds(1)));
             // The two asserts bracket the cut-off. An end 0.9 s past the close still counts as the
             // close and keeps the computer down. An end 1.1 s past counts as a timed end and
             // reconnects. Any change in how an end is compared with the close must keep 900 ms on
