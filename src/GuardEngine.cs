@@ -848,7 +848,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 });
             }
             var queued = MiniJson.Arr(root, "queuedAck").OfType<string>().ToList();
-            var dir = root.TryGetValue("direction", out object dO) ? dO as Dictionary<string, object> : null;
+            var dir = root.TryGetValue("direction", out object dirValue) ? dirValue as Dictionary<string, object> : null;
             DateTime strict = MiniJson.ParseT(MiniJson.Str(root, "strictUntil"));
 
             lock (_lock)

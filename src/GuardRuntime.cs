@@ -222,9 +222,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 // Holds before and after are identical here; this step only carries telemetry.
                 var ds = new GuardStep();
-                List<GuardHold> hh = _engine.HoldsAt(fillAt);
-                ds.HoldsBefore.AddRange(System.Linq.Enumerable.Select(hh, h => h.Clone()));
-                ds.HoldsAfter.AddRange(hh);
+                List<GuardHold> holds = _engine.HoldsAt(fillAt);
+                ds.HoldsBefore.AddRange(System.Linq.Enumerable.Select(holds, h => h.Clone()));
+                ds.HoldsAfter.AddRange(holds);
                 ds.Telemetry.Add(dirT);
                 step = Chain(step, ds);
             }
