@@ -7,7 +7,7 @@ using NinjaTrader.Cbi;
 namespace NinjaTrader.NinjaScript.AddOns
 {
     /// <summary>
-    /// Section (P) runtime invariants: compares the add-on's shadow positions and lifecycles with
+    /// Runtime invariants: compares the add-on's shadow positions and lifecycles with
     /// each other and with NinjaTrader's positions, and names the repair for each disagreement.
     /// Pure: it reads the snapshot and changes nothing. While any account is inside the
     /// bootstrap window the comparisons with NinjaTrader are skipped, since NinjaTrader may still
