@@ -181,7 +181,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             double tradePnl, double fillQty, bool pnlPositive, double durationSec, int fillSign, string exitKind,
             bool safeToClearMonitorState, double totalExitPnl, double psiAfter,
             IEnumerable<PositionSnapshot> snapshots, string decisionId, string accountName, string instrument,
-            bool isDimColumn)
+            bool isBootstrap)
         {
             if (!_enabled) return;
             Write("EngineExecution", "main", isMainThread, "mode", mode, "now", now, "fillTime", fillTime,
@@ -189,7 +189,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 "fillSign", fillSign, "exitKind", exitKind, "safeToClear", safeToClearMonitorState,
                 "totalExitPnl", totalExitPnl, "psiAfter", psiAfter, "positions", Snapshots(snapshots),
                 "decisionId", decisionId, "account", accountName, "instrument", instrument,
-                "isDimColumn", isDimColumn);
+                "isDimColumn", isBootstrap);
         }
 
         /// <summary>A new lifecycle fed to the PSI engine (OnLifecycleAdd).</summary>

@@ -559,7 +559,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             safeToClearMonitorState: safeToClearMonitorState, totalExitPnl: totalExitPnl,
                             psiAfter: psiAfter, snapshots: snapshots,
                             decisionId: ingest.DecisionOpened?.Id ?? ingest.DecisionClosed?.Id,
-                            accountName: standardAccountName, instrument: instrument, isDimColumn: bootstrap);
+                            accountName: standardAccountName, instrument: instrument, isBootstrap: bootstrap);
                 }
 
                 // A new anchor leg on a post-bootstrap fill adds a lifecycle to the engine.

@@ -147,7 +147,7 @@ namespace NinjaTrader.NinjaScript.AddOns.Tests
                     tradePnl: -12.5, fillQty: 1, pnlPositive: false, durationSec: 30, fillSign: -1, exitKind: "Stop",
                     safeToClearMonitorState: true, totalExitPnl: -12.5, psiAfter: 91.25,
                     snapshots: new List<PositionSnapshot> { PositionSnapshot.Create("Sim101::ES", -12.5, now.AddSeconds(-30), now, false, -1) },
-                    decisionId: "d1", accountName: "Sim101", instrument: "ES", isDimColumn: false);
+                    decisionId: "d1", accountName: "Sim101", instrument: "ES", isBootstrap: false);
                 CallbackRecorder.Roll(7);
                 CallbackRecorder.GuardTrigger(true, "Live", now, "r1", "PsiBelow", "Toast", 40, null, null, false, "fired");
                 CallbackRecorder.Stop();
