@@ -247,8 +247,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 snapshot.CurrentPsi = _engine.CurrentPsi;
                 snapshot.CurrentPressure = _engine.Pressure;
                 snapshot.PeakPressure = _engine.PeakPressure;
-                // The cast to int drops any fractional part.
-                snapshot.ConsecutiveLosses = (int)_engine.ConsecutiveLosses;
+                snapshot.ConsecutiveLosses = _engine.ConsecutiveLosses;
                 snapshot.ClassACommitCount = _engine.ClassACommitCountThisSession;
 
                 // Per-dimension arrays are indexed 1..7; slot 0 stays unused.

@@ -69,7 +69,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         private int _sessionEntryCount;
         private int _sessionTrades;
         private int _sessionWins;
-        private double _consecutiveLosses;
+        private int _consecutiveLosses;
         private double _entrySizeSum;
         private int _entrySizeCount;
         private double _lossSum;
@@ -111,7 +111,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// <summary>Realized P&amp;L of this session's exit fills.</summary>
         public double SessionNetPnl { get { lock (_sync) return _sessionNetPnl; } }
         /// <summary>Losing trades in a row this session (a win ends the run).</summary>
-        public double ConsecutiveLosses { get { lock (_sync) return _consecutiveLosses; } }
+        public int ConsecutiveLosses { get { lock (_sync) return _consecutiveLosses; } }
         /// <summary>Trades (new lifecycles) opened this session, as D7 counts them.</summary>
         public int SessionEntryCount { get { lock (_sync) return _sessionEntryCount; } }
         public int ClassACommitCountThisSession { get { lock (_sync) return _classACount; } }
