@@ -12,7 +12,7 @@ using NinjaTrader.NinjaScript;
 #endregion
 
 //
-// Meridian - Personal Session Index (PSI)
+// Meridian - Psychological Stability Index (PSI)
 //
 // NinjaScript AddOn for real-time session monitoring and psychological integrity tracking.
 //

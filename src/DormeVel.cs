@@ -60,7 +60,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         private StrategyProfile _profile;
         private TradeBaseline _baseline;
         private PsiEngineV2 _engine;
-        private int _lastSeenCommitCount = 0;  // tracks last execution count so Commit() is only called on new trades, not every position tick
+        private int _lastSeenCommitCount = 0;  // engine commits already logged, so each commit is logged once
         private PsiOverlayWindow _overlayWindow;
         private MeridianDashboard _hubWindow;
         private NTMenuItem _openHudMenuItem;
@@ -389,7 +389,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             "button if needed.", LogLevel.Warning);
                     }
 
-                    // Show dashboard hub by default whenever NinjaTrader starts
+                    // Show the HUD by default whenever NinjaTrader starts
                     ShowOrActivateHud();
                 }
             }
